@@ -1,0 +1,13 @@
+using Garmerio.Core.Models;
+using Halide;
+
+namespace Garmerio.Core.Services
+{
+    public class EntityService : DataService<DataEntity>, IEntityService
+    {
+        public EntityService(ICacheService CacheService, ISqlService sql) : base(CacheService, sql)
+        {
+
+        }
+    }
+}
