@@ -5,8 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Garmerio.Core.Models;
-using Halide.DataReader;
-using Halide.Secrets;
+using Halide;
 
 namespace Garmerio.Core.Services
 {

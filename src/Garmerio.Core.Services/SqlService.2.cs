@@ -1,8 +1,5 @@
 using Garmerio.Core.Models;
 using Garmerio.Core.Models.Attributes;
-using Garmerio.Core.Models.Cacheables;
-using Garmerio.Core.Models.Commands;
-using Garmerio.Core.Models.Views;
 using Halide;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

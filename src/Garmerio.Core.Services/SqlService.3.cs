@@ -379,7 +379,7 @@ namespace Garmerio.Core.Services {
             }
 
             // Get descendants
-            await SetDescendantPublishStatus(id, true, sql, new List<Guid>() { id }, nameof(ContentStatus.Url), includeDescendants, true, userId);
+            await SetDescendantPublishStatus(id, false, sql, new List<Guid>() { id }, nameof(ContentStatus.Url), includeDescendants, true, userId);
 
             // Execute SQL
             using (var reader = new DataReader(sql.ToString(), settings.ConnectionString)) {

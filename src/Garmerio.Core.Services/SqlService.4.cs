@@ -24,7 +24,7 @@ namespace Garmerio.Core.Services
             Report
         }
             
-        public async Task<ListResult<T>> GetAll<T>(List<QueryParameter> criteria, ICRUDService service = null, ListSettings listSettings = null, bool showDeleted = false, Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type parentPropertyType = null, string searchQuery = null, List<SearchField> searchFields = null, bool restrictProperties = true, bool allowDuplicates = false) where T : DataEntity, new() 
+        public async Task<ListResult<T>> GetAllEntities<T>(ICRUDService service, List<QueryParameter> criteria = null, ListSettings listSettings = null, bool showDeleted = false, Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type parentPropertyType = null, string searchQuery = null, List<SearchField> searchFields = null, bool restrictProperties = true, bool allowDuplicates = false) where T : DataEntity, new() 
         {
             var listResult = new ListResult<T>()
             {
@@ -146,12 +146,12 @@ namespace Garmerio.Core.Services
                     } else {                    
                         while (reader.Read())
                         {
-                            Type type = Types.Select(t => t.Type).FirstOrDefault(t => t.FullName == reader.GetString("Type"));
+                            Type type = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == reader.GetString("EntityClass"));
                             if (type != null)
                             {
-                                var entity = await PopulateEntityFromReader<T>(type, reader, service: service, populateParentRelationship: parentPropertyType != null);
+                                var entity = await PopulateEntityFromReader<T>(type, reader, service: service);
                                 
-                                await PopulateChildren(entity, service: service, showDeleted: showDeleted, restrictProperties: restrictProperties, populateAnyway: (listSettings == null || listSettings.UseListMode));
+                                await PopulateChildren(entity, 0, 0, service: service, showDeleted: showDeleted, restrictProperties: restrictProperties, listMode: (listSettings == null || listSettings.UseListMode));
                                 
                                 if (Halide.Strings.HasValue(searchQ)) {
                                     ((EntityList<SearchResult>)listResult.SearchResults).Add(new SearchResult() {

@@ -12,9 +12,7 @@ using Halide;
 using Microsoft.Extensions.Configuration;
 
 using Garmerio.Core.Models;
-using Garmerio.Core.Models.StaticTables;
 using Garmerio.Core.Models.Attributes;
-using Garmerio.Core.Models.EventArgs;
 using System.Collections.Concurrent;
 using System.Dynamic;
 using SixLabors.ImageSharp;

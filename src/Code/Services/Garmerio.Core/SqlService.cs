@@ -262,7 +262,7 @@ namespace Garmerio.Core.Services
         public async Task SortChildren(DataEntity parent, ICRUDService service)
         {
             // get latest version
-            var newParentVersion = await GetEntity<DataEntity>(parent.Id.Value, service, relationshipType: RelationshipType.All);
+            var newParentVersion = await GetEntity<DataEntity>(parent.Id.Value, service, relationshipTypes: RelationshipType.All);
 
             var updateParentService = GetServiceFromEntityType(parent);
             if (updateParentService != null)
@@ -487,7 +487,7 @@ namespace Garmerio.Core.Services
                 await reader.ExecuteAsync();
                 if (reader.Read())
                 {
-                    roles = await GetChildren<T>(Guid.Parse(reader["UserId"]), null, service, "Roles", userPublished: false);
+                    roles = await GetChildren<T>(Guid.Parse(reader["UserId"]), null, service, "Roles");
                 }
             }
 

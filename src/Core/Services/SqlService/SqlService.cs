@@ -254,7 +254,7 @@ namespace Garmerio.Core.Services
 		public async Task<bool> UsernameInUse(string username)
 		{
 			bool inUse = false;
-			foreach (var t in SqlTypes(SqlTypeMode.Data).Where(t => t.Type.IsSubclassOf(typeof(User))))
+			foreach (var t in SqlTypes(SqlTypeMode.Data).Where(t => typeof(User).IsAssignableFrom(t.Type)))
 			{
 				var sql = $@"
                     SELECT COUNT(*) [Count]

@@ -157,7 +157,7 @@ namespace Garmerio.Core.Services
         {
             var versions = new EntityList<DataEntity>();
 
-            var users = await GetAllEntities<User>(service, userId: null, showDeleted: true);
+            var users = await GetAllEntities<User>(service, showDeleted: true);
 
             string type = null;
 

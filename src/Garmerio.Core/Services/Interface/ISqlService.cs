@@ -16,7 +16,7 @@ namespace Garmerio.Core.Services
         Task<string> GetSqlDefault(Type type);
         Task<object> GetTypeValue(object value, Type propertyType);
         Task<object> GetSqlValue(object value);
-        Task<string> GetSqlStringValue(object value, bool addQuoting = true);
+        Task<string> GetSqlStringValue(object value, bool quotes = true);
         Task<IEnumerable<SqlProperty>> GetSqlProperties(Type type);
         Task CreateObjects();
         Task DeleteRemovedObjects();
@@ -40,8 +40,8 @@ namespace Garmerio.Core.Services
         Task<EntityList<Content>> GetContentLineage(Guid id);
         Task<T> MakeInstance<T> (ICRUDService service) where T : DataEntity;
         IEnumerable<SqlType> SqlTypes(SqlService.SqlTypeMode mode = SqlService.SqlTypeMode.Data);
-        Task<IEnumerable<PropertyInfo>> GetListContentProperties(Type type);
-        Task<IEnumerable<PropertyInfo>> GetSingleContentProperties(Type type);
+        Task<List<PropertyInfo>> GetListContentProperties(Type type);
+        Task<List<PropertyInfo>> GetSingleContentProperties(Type type);
         Task<AuthResult<T>> Authenticate<T>(ICRUDService service, string username = null, string password = null, Guid? token = null, bool external = false) where T : User, new();
         Task<EntityList<T>> GetRolesForToken<T>(Guid token, ICRUDService service) where T : Role, new();
         Task<T> VerifyToken<T>(Guid token, ICRUDService service, bool loadUser = true) where T : User, new();

@@ -25,6 +25,7 @@ namespace Garmerio.Core.Services
             services.AddSingleton<ISettingsService, SettingsService>();
 
             services.AddSingleton<ISqlService, SqlService>();
+            services.AddSingleton<ICacheService, CacheService>();
         }
 
         public void Configure(IApplicationBuilder app, IConfiguration configuration)

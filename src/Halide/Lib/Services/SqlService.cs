@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Data;
 using Garmerio.Core.Models.Attributes;
 using System.Data.Common;
-using Garmerio.Core.Models.Relationships;
 
 namespace Garmerio.Core.Services
 {
