@@ -50,12 +50,12 @@ namespace Garmerio.Core.Services {
                     INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                     WHERE {(
                         entity.Id==null ? "1=1" : "c.[Id] != "+await GetSqlStringValue(entity.Id)
-                    )} AND (
+                    )} AND (1=0
                     ");
                 for (int i = 0; i < uniqueFields.Count(); i++) {
                     SqlProperty property = uniqueFields.ElementAt(i);
                     if (property.Property.GetValue(entity) != null) {
-                        sql.Append($"{(i > 0 ? " OR " : string.Empty)}(c.[{property.Property.Name}]=@uf{property.Property.Name}{(!property.HasAttribute(typeof(GloballyUnique)) ? " AND et.[EntityClass]="+await GetSqlStringValue(entity.GetType().Name) : "")})");
+                        sql.Append($" OR (c.[{property.Property.Name}]=@uf{property.Property.Name}{(!property.HasAttribute(typeof(GloballyUnique)) ? " AND et.[EntityClass]="+await GetSqlStringValue(entity.GetType().Name) : "")})");
                         parameters.Add("@uf" + property.Property.Name, await GetSqlValue(property.Property.GetValue(entity)));
                     }
                 }

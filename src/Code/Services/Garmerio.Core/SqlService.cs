@@ -66,7 +66,7 @@ namespace Garmerio.Core.Services
                         {
                             sql.Append($@"
                             UPDATE [dbo].[{settings.StatusTable}] 
-                            SET [PublishedVersion]={(published ? "[LatestVersion]" : "null")}, [PublishedSlug]={(published ? "[LatestSlug]" : "null")}, [PublishedName]={(published ? "[LatestName]" : "null")}, [Url]=(CASE WHEN [LatestSlug] IS NULL OR [LatestSlug]='' THEN '' ELSE {(relationshipType == RelationshipType.HasPage && published ? "@Url" : "''")} END) 
+                            SET [PublishedVersion]={(published ? "[LatestVersion]" : "null")}, [PublishedSlug]={(published ? "[LatestSlug]" : "null")}, [PublishedName]={(published ? "[LatestName]" : "null")}, [Url]=(CASE WHEN [LatestSlug] IS NULL OR [LatestSlug]='' THEN '' ELSE {(relationshipType == RelationshipType.HasPage && published ? "@" + urlVar : "''")} END) 
                             WHERE [EntityId]={await GetSqlStringValue(childId)};
                             ");
 
