@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
+using Garmerio.Core.Models;
 using Garmerio.Core.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
@@ -28,7 +30,8 @@ namespace Garmerio.Core.Tests
             SettingsService.ConfigureServices(services);
             Services = services.BuildServiceProvider();
             Get<ISettingsService>().Configure(new ApplicationBuilder(Services), Configuration);
-            Sql.SetTypes(new[] { typeof(Page), typeof(Article), typeof(Block), typeof(Author), typeof(Image), typeof(Member), typeof(Editor), typeof(Counter), typeof(SiteSettings) });
+            // every entity class of the tests' own namespace
+            Sql.SetTypes(typeof(Database).Assembly.GetTypes().Where(t => t.Namespace == typeof(Database).Namespace && t.IsSubclassOf(typeof(DataEntity))).ToArray());
             Sql.SetReportTypes(new[] { typeof(PageViews) });
             Sql.CreateObjects().GetAwaiter().GetResult();
         }
