@@ -25,6 +25,7 @@ namespace Garmerio.Core.Tests
         public PropertyItem<Block> Hero { get; set; }
         public PointerList<Author> Authors { get; set; }
         public PointerItem<Image> Cover { get; set; }
+        public PointerList<Page> Related { get; set; }
     }
 
     public class Article : Page
