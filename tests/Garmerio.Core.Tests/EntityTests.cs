@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Garmerio.Core.Models;
 using Garmerio.Core.Models.Exceptions;
 using Garmerio.Core.Services;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
+using Image = Garmerio.Core.Tests.Image;
 
 namespace Garmerio.Core.Tests
 {
@@ -171,6 +175,17 @@ namespace Garmerio.Core.Tests
             Assert.DoesNotContain(read.Children, c => parent.Children.Any(p => p.Id == c.Id));
             Assert.NotNull((await db.Published.GetById<Page>(read.Children.First().Id.Value)));
             Assert.Equal("Original", (await db.Content.GetById<Page>(parent.Id.Value)).Name);
+
+            // a media item's files are copied
+            var media = db.Get<IMediaService>();
+            using var stream = new MemoryStream();
+            using (var picture = new Image<Rgba32>(4, 3))
+                picture.SaveAsPng(stream);
+            var image = new Image { Filename = "copied.png", FileData = stream.ToArray() };
+            await media.Save(image);
+            var copy = (Media)await media.CloneEntity(image.Id.Value);
+            Assert.NotEqual(image.Id, copy.Id);
+            Assert.Equal(await media.GetFileContents(image), await media.GetFileContents(copy));
         }
     }
 }
