@@ -8,9 +8,14 @@ namespace Halide
 {
     public static class Images
     {
-        // the image drawn at the given size; a size of 0 follows the other one's aspect ratio
+        // the image drawn at the given size; a size of 0 follows the other one's aspect ratio, both 0 keep the image's own size
         public static Image ResizeImage(Image image, int width, int height)
         {
+            if (width == 0 && height == 0)
+            {
+                width = image.Width;
+                height = image.Height;
+            }
             if (width == 0)
             {
                 width = (int)((double)image.Width * height / image.Height);
