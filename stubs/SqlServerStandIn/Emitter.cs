@@ -240,6 +240,7 @@ internal sealed class Emitter
             case "replace": Arity(f, 3, 3); return "replace(" + Args1(f) + ")";
             case "substring": Arity(f, 3, 3); return "substr(" + Args1(f) + ")";
             case "isnull": Arity(f, 2, 2); return "ifnull(" + Args1(f) + ")";
+            case "concat_ws": Arity(f, 3, 254); return "concat_ws(" + Args1(f) + ")";
             case "round": Arity(f, 2, 2); return "round(" + Args1(f) + ")";
             case "charindex": Arity(f, 2, 2); return "instr(" + Expr(f.Parameters[1]) + ", " + Expr(f.Parameters[0]) + ")";
             case "newid": Arity(f, 0, 0); return "__tsql_newid()";
@@ -549,7 +550,7 @@ internal sealed class Emitter
                     case "getutcdate": case "getdate": return "datetime";
                     case "sysutcdatetime": case "sysdatetime": return "datetime2";
                     case "newid": return "uniqueidentifier";
-                    case "lower": case "upper": case "ltrim": case "rtrim": case "trim": case "replace": case "substring": return "nvarchar";
+                    case "lower": case "upper": case "ltrim": case "rtrim": case "trim": case "replace": case "substring": case "concat_ws": return "nvarchar";
                     case "min": case "max": case "sum": case "abs": case "isnull":
                         return f.Parameters.Count >= 1 ? HintCore(f.Parameters[0], aliases) : null;
                     default: return null;
