@@ -232,7 +232,7 @@ namespace Garmerio.Core.Services
                         foreach (var term in searchTerms)
                         {
                             searchClause.Append($" OR c.[{field.Field}] LIKE '%{term.Replace("%", "[%]").Replace("'", "''")}%'");
-                            searchWeightClause.Append($" + IIF([{field.Field}] LIKE '%{term.Replace("%", "[%]").Replace("'", "''")}%', 1, 0)");
+                            searchWeightClause.Append($" + IIF(c.[{field.Field}] LIKE '%{term.Replace("%", "[%]").Replace("'", "''")}%', 1, 0)");
                         }
                         searchWeightClause.Append($") * {field.Weight}");
                     }
