@@ -41,7 +41,7 @@ namespace Garmerio.Core.Services
             var sort = string.Empty;
             
             if (Halide.Strings.HasValue(searchQuery) && searchFields != null) {
-                var searchParams = BuildSearchQuery(sqlType.Type, searchQuery, searchFields);
+                var searchParams = BuildSearchQuery(typeof(T), searchQuery, searchFields);
                 searchQ = searchParams.Item1;
                 sort = searchParams.Item2;
             } 
@@ -120,7 +120,7 @@ namespace Garmerio.Core.Services
                     (showDeleted ? "" : " AND s.[Deleted] = 0"), //7
                     string.Empty, //8
                     (typeof(T) == sqlType.Type || parentPropertyType != null ? string.Empty : $" AND et.[EntityClass]='{typeof(T).Name}'"), //9
-                    mode == 1 && listSettings != null ? $"ORDER BY {(Halide.Strings.HasValue(sort) ? sort : $"[{((Halide.Strings.HasValue(listSettings.Sort) && listSettings.Sort != "LastUpdated" && sqlType.Type.GetProperty(listSettings.Sort) != null) ? listSettings.Sort : "LastUpdated")}]")} {(!Halide.Strings.HasValue(sort) && listSettings.SortAsc ? "ASC" : "DESC")}{((Halide.Strings.HasValue(sort) || (Halide.Strings.HasValue(listSettings.Sort) && listSettings.Sort != "LastUpdated" && sqlType.Type.GetProperty(listSettings.Sort) != null)) ? ", [LastUpdated] DESC" : string.Empty)}" : string.Empty, //10
+                    mode == 1 && listSettings != null ? $"ORDER BY {(Halide.Strings.HasValue(sort) ? sort : $"[{((Halide.Strings.HasValue(listSettings.Sort) && listSettings.Sort != "LastUpdated" && typeof(T).GetProperty(listSettings.Sort) != null) ? listSettings.Sort : "LastUpdated")}]")} {(!Halide.Strings.HasValue(sort) && listSettings.SortAsc ? "ASC" : "DESC")}{((Halide.Strings.HasValue(sort) || (Halide.Strings.HasValue(listSettings.Sort) && listSettings.Sort != "LastUpdated" && typeof(T).GetProperty(listSettings.Sort) != null)) ? ", [LastUpdated] DESC" : string.Empty)}" : string.Empty, //10
                     mode == 1 && listSettings != null ? $"OFFSET {(listSettings.Skip + listSettings.Start)} ROWS" : string.Empty, //11
                     mode == 1 && listSettings != null ? $"FETCH NEXT {(listSettings.Take != null && listSettings.Take.Value - listSettings.Start < listSettings.PageSize ? listSettings.Take.Value - listSettings.Start : listSettings.PageSize)} ROWS ONLY" : string.Empty, //12
                     (parentId != null ? $"INNER JOIN [dbo].[{ settings.RelationshipTable }] r ON c.[Id]=r.[ChildId] AND c.[Version] = r.[ChildVersion] AND r.[ParentId]={await GetSqlStringValue(parentId.Value, true)}{((!(service is IPublishedService) && parentVersion != null) ? $" AND r.[ParentVersion]={await GetSqlStringValue(parentVersion.Value, true)}" : string.Empty)}{(Halide.Strings.HasValue(parentProperty) ? $" AND LOWER(r.[ParentProperty])={await GetSqlStringValue(parentProperty.ToLower(), true)}" : string.Empty)}" : string.Empty), //13

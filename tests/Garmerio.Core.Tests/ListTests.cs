@@ -76,6 +76,8 @@ namespace Garmerio.Core.Tests
                 return (r.TotalResults, string.Join(",", r.Content.Select(p => p.Body)));
             }
             Assert.Equal((7, "1,2"), await List(new ListSettings { Sort = "Name", SortAsc = true, PageSize = 2 }));
+            // a field of the class below the table's root
+            Assert.Equal((7, "1,2,3,4,5,x1,x2"), await List(new ListSettings { Sort = "Body", SortAsc = true }));
             // equal names: the latest first
             Assert.Equal((7, "x2,x1,5,4"), await List(new ListSettings { Sort = "Name", PageSize = 4 }));
             // Skip and Take cut the total; the page ends at Take
@@ -186,7 +188,7 @@ namespace Garmerio.Core.Tests
         {
             var k = Key();
             foreach (var n in new[] { " red fox", " fox", " red" })
-                await db.Content.Save(new Page { Name = k + n, Slug = n.Trim().Replace(" ", "-") });
+                await db.Content.Save(new Page { Name = k + n, Slug = n.Trim().Replace(" ", "-"), Body = n });
             var fields = new List<SearchField> { new SearchField { Field = "name", Weight = 2 }, new SearchField { Field = "slug" } };
             async Task<string> Find(string query, List<SearchField> f)
             {
@@ -196,6 +198,7 @@ namespace Garmerio.Core.Tests
             }
             Assert.Equal("2:red fox=5,fox=3", await Find("FOX \"red fox\"", fields));
             Assert.Equal("1:red fox=2", await Find("\"red fox\"", fields));
+            Assert.Equal("2:fox=1,red fox=1", await Find("fox", new() { new SearchField { Field = "body" } }));
             // a field kept for another class, or not of the class, is not searched
             Assert.Equal("0:", await Find("fox", new() { new SearchField { Field = "name", Type = typeof(Media) }, new SearchField { Field = "nope" } }));
         }
