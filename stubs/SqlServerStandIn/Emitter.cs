@@ -81,7 +81,7 @@ internal sealed class Emitter
 
     private static bool IsNumericLiteral(ScalarExpression e) => e switch
     {
-        IntegerLiteral or NumericLiteral or RealLiteral or MoneyLiteral => true,
+        IntegerLiteral or NumericLiteral or RealLiteral => true,
         ParenthesisExpression p => IsNumericLiteral(p.Expression),
         UnaryExpression u => IsNumericLiteral(u.Expression),
         _ => false,
@@ -96,8 +96,6 @@ internal sealed class Emitter
             case IntegerLiteral i: return i.Value;
             case NumericLiteral n: return n.Value;
             case RealLiteral r: return r.Value;
-            case MoneyLiteral m: return m.Value;
-            case BinaryLiteral b: return "X'" + (b.Value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? b.Value.Substring(2) : b.Value) + "'";
             case VariableReference v: return Var(v.Name);
             case ColumnReferenceExpression c: return Column(c);
             case ParenthesisExpression p: return "(" + Expr(p.Expression) + ")";
@@ -120,9 +118,6 @@ internal sealed class Emitter
                     case BinaryExpressionType.Subtract: return "(" + l + " - " + r2 + ")";
                     case BinaryExpressionType.Multiply: return "(" + l + " * " + r2 + ")";
                     case BinaryExpressionType.Divide: return "(" + l + " / " + r2 + ")";
-                    case BinaryExpressionType.Modulo: return "(" + l + " % " + r2 + ")";
-                    case BinaryExpressionType.BitwiseAnd: return "(" + l + " & " + r2 + ")";
-                    case BinaryExpressionType.BitwiseOr: return "(" + l + " | " + r2 + ")";
                     default: throw NotSupported("operator " + b.BinaryExpressionType);
                 }
             case ScalarSubquery q: return "(" + Query(q.QueryExpression, null) + ")";
@@ -131,7 +126,6 @@ internal sealed class Emitter
             case ConvertCall c: return Cast(c.Parameter, c.DataType);
             case IIfCall i: return "(CASE WHEN " + Bool(i.Predicate) + " THEN " + Expr(i.ThenExpression) + " ELSE " + Expr(i.ElseExpression) + " END)";
             case CoalesceExpression c: return "coalesce(" + string.Join(", ", c.Expressions.Select(Expr)) + ")";
-            case NullIfExpression n: return "nullif(" + Expr(n.FirstExpression) + ", " + Expr(n.SecondExpression) + ")";
             case SearchedCaseExpression sc:
             {
                 var sb = new StringBuilder("(CASE");
@@ -139,15 +133,6 @@ internal sealed class Emitter
                 if (sc.ElseExpression != null) sb.Append(" ELSE ").Append(Expr(sc.ElseExpression));
                 return sb.Append(" END)").ToString();
             }
-            case SimpleCaseExpression sc:
-            {
-                var sb = new StringBuilder("(CASE ").Append(Expr(sc.InputExpression));
-                foreach (var w in sc.WhenClauses) sb.Append(" WHEN ").Append(Expr(w.WhenExpression)).Append(" THEN ").Append(Expr(w.ThenExpression));
-                if (sc.ElseExpression != null) sb.Append(" ELSE ").Append(Expr(sc.ElseExpression));
-                return sb.Append(" END)").ToString();
-            }
-            case ParameterlessCall pc when pc.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp:
-                return "__tsql_getdate()";
             case null: throw NotSupported("empty expression");
             default: throw NotSupported("expression " + e.GetType().Name);
         }
@@ -230,34 +215,18 @@ internal sealed class Emitter
                 Arity(f, 1, 1);
                 if (f.Parameters[0] is ColumnReferenceExpression w && w.ColumnType == ColumnType.Wildcard) return "count(*)";
                 return "count(" + (distinct ? "DISTINCT " : "") + Expr(f.Parameters[0]) + ")";
-            case "sum": case "min": case "max": case "avg":
+            case "lower":
                 Arity(f, 1, 1);
-                return name.ToLowerInvariant() + "(" + (distinct ? "DISTINCT " : "") + Expr(f.Parameters[0]) + ")";
-            case "lower": case "upper": case "abs": case "ltrim": case "rtrim": case "trim":
-                Arity(f, 1, 1);
-                return name.ToLowerInvariant() + "(" + Expr(f.Parameters[0]) + ")";
-            case "len": Arity(f, 1, 1); return "length(rtrim(" + Expr(f.Parameters[0]) + ", ' '))";
-            case "replace": Arity(f, 3, 3); return "replace(" + Args1(f) + ")";
-            case "substring": Arity(f, 3, 3); return "substr(" + Args1(f) + ")";
-            case "isnull": Arity(f, 2, 2); return "ifnull(" + Args1(f) + ")";
+                return "lower(" + Expr(f.Parameters[0]) + ")";
             case "concat_ws": Arity(f, 3, 254); return "concat_ws(" + Args1(f) + ")";
-            case "round": Arity(f, 2, 2); return "round(" + Args1(f) + ")";
-            case "charindex": Arity(f, 2, 2); return "instr(" + Expr(f.Parameters[1]) + ", " + Expr(f.Parameters[0]) + ")";
             case "newid": Arity(f, 0, 0); return "__tsql_newid()";
-            case "getutcdate": case "sysutcdatetime": Arity(f, 0, 0); return "__tsql_getutcdate()";
-            case "getdate": case "sysdatetime": Arity(f, 0, 0); return "__tsql_getdate()";
+            case "getutcdate": Arity(f, 0, 0); return "__tsql_getutcdate()";
             case "dateadd":
                 Arity(f, 3, 3);
                 return "__tsql_dateadd(" + Quote(DatePartName(f.Parameters[0])) + ", " + Expr(f.Parameters[1]) + ", " + Expr(f.Parameters[2]) + ")";
             case "datepart":
                 Arity(f, 2, 2);
                 return "__tsql_datepart(" + Quote(DatePartName(f.Parameters[0])) + ", " + Expr(f.Parameters[1]) + ")";
-            case "datediff":
-                Arity(f, 3, 3);
-                return "__tsql_datediff(" + Quote(DatePartName(f.Parameters[0])) + ", " + Expr(f.Parameters[1]) + ", " + Expr(f.Parameters[2]) + ")";
-            case "year": case "month": case "day":
-                Arity(f, 1, 1);
-                return "__tsql_datepart('" + name.ToLowerInvariant() + "', " + Expr(f.Parameters[0]) + ")";
             default:
                 throw NotSupported("function " + name);
         }
@@ -294,10 +263,6 @@ internal sealed class Emitter
                 if (inp.Subquery != null) return "(" + lhs + Query(inp.Subquery.QueryExpression, null) + "))";
                 return "(" + lhs + string.Join(", ", inp.Values.Select(Expr)) + "))";
             case LikePredicate like: return Like(like);
-            case ExistsPredicate ex: return "(EXISTS (" + Query(ex.Subquery.QueryExpression, null) + "))";
-            case BooleanTernaryExpression t when t.TernaryExpressionType is BooleanTernaryExpressionType.Between or BooleanTernaryExpressionType.NotBetween:
-                return "(" + Expr(t.FirstExpression) + (t.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween ? " NOT" : "")
-                    + " BETWEEN " + Expr(t.SecondExpression) + " AND " + Expr(t.ThirdExpression) + ")";
             case null: throw NotSupported("empty condition");
             default: throw NotSupported("condition " + b.GetType().Name);
         }
@@ -337,15 +302,6 @@ internal sealed class Emitter
                 return QuerySpec(qs, hints, assign);
             case QueryParenthesisExpression p:
                 body = Query(p.QueryExpression, hints);
-                break;
-            case BinaryQueryExpression bq:
-                var op = bq.BinaryQueryExpressionType switch
-                {
-                    BinaryQueryExpressionType.Union => bq.All ? " UNION ALL " : " UNION ",
-                    BinaryQueryExpressionType.Except => " EXCEPT ",
-                    _ => " INTERSECT ",
-                };
-                body = Query(bq.FirstQueryExpression, hints) + op + Query(bq.SecondQueryExpression, null);
                 break;
             default:
                 throw NotSupported("query " + q?.GetType().Name);
@@ -411,7 +367,7 @@ internal sealed class Emitter
             sb.Append(" GROUP BY ").Append(string.Join(", ", qs.GroupByClause.GroupingSpecifications.Select(g =>
                 g is ExpressionGroupingSpecification eg ? Expr(eg.Expression) : throw NotSupported("grouping " + g.GetType().Name))));
         }
-        if (qs.HavingClause != null) sb.Append(" HAVING ").Append(Bool(qs.HavingClause.SearchCondition));
+        if (qs.HavingClause != null) throw NotSupported("HAVING");
         if (qs.TopRowFilter != null && qs.OffsetClause != null) throw NotSupported("TOP with OFFSET");
         sb.Append(OrderAndLimit(qs, qs.TopRowFilter));
         return sb.ToString();
@@ -436,17 +392,11 @@ internal sealed class Emitter
                 {
                     QualifiedJoinType.Inner => " INNER JOIN ",
                     QualifiedJoinType.LeftOuter => " LEFT JOIN ",
-                    QualifiedJoinType.RightOuter => " RIGHT JOIN ",
-                    _ => " FULL JOIN ",
+                    _ => throw NotSupported("join " + j.QualifiedJoinType),
                 };
                 return TableRef(j.FirstTableReference) + kind + TableRef(j.SecondTableReference) + " ON " + Bool(j.SearchCondition);
-            case UnqualifiedJoin u when u.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
-                return TableRef(u.FirstTableReference) + " CROSS JOIN " + TableRef(u.SecondTableReference);
             case JoinParenthesisTableReference p:
                 return "(" + TableRef(p.Join) + ")";
-            case QueryDerivedTable d:
-                if (d.Alias == null) throw NotSupported("derived table without alias");
-                return "(" + Query(d.QueryExpression, null) + ") AS " + Q(d.Alias.Value);
             default:
                 throw NotSupported("table reference " + t?.GetType().Name);
         }
@@ -530,9 +480,6 @@ internal sealed class Emitter
             case SearchedCaseExpression sc:
                 return sc.WhenClauses.Select(w => HintCore(w.ThenExpression, aliases)).FirstOrDefault(h => h != null)
                     ?? (sc.ElseExpression != null ? HintCore(sc.ElseExpression, aliases) : null);
-            case SimpleCaseExpression sc:
-                return sc.WhenClauses.Select(w => HintCore(w.ThenExpression, aliases)).FirstOrDefault(h => h != null)
-                    ?? (sc.ElseExpression != null ? HintCore(sc.ElseExpression, aliases) : null);
             case CoalesceExpression c: return c.Expressions.Select(x => HintCore(x, aliases)).FirstOrDefault(h => h != null);
             case ScalarSubquery sq when sq.QueryExpression is QuerySpecification qs && qs.SelectElements.Count == 1 && qs.SelectElements[0] is SelectScalarExpression se:
             {
@@ -544,15 +491,12 @@ internal sealed class Emitter
                 if (f.CallTarget != null) return _s.EnsureUserFunction(f.FunctionName.Value).ReturnType;
                 switch (f.FunctionName.Value.ToLowerInvariant())
                 {
-                    case "count": case "len": case "charindex": case "datepart": case "datediff": case "year": case "month": case "day": return "int";
+                    case "count": case "datepart": return "int";
                     case "count_big": return "bigint";
                     case "dateadd": return f.Parameters.Count == 3 ? HintCore(f.Parameters[2], aliases) : null;
-                    case "getutcdate": case "getdate": return "datetime";
-                    case "sysutcdatetime": case "sysdatetime": return "datetime2";
+                    case "getutcdate": return "datetime";
                     case "newid": return "uniqueidentifier";
-                    case "lower": case "upper": case "ltrim": case "rtrim": case "trim": case "replace": case "substring": case "concat_ws": return "nvarchar";
-                    case "min": case "max": case "sum": case "abs": case "isnull":
-                        return f.Parameters.Count >= 1 ? HintCore(f.Parameters[0], aliases) : null;
+                    case "lower": case "concat_ws": return "nvarchar";
                     default: return null;
                 }
             default: return null;

@@ -357,7 +357,6 @@ internal sealed class Interpreter
     }
 
     private const string UtcNowSql = "(strftime('%Y-%m-%d %H:%M:%f', 'now') || '0000')";
-    private const string NowSql = "(strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime') || '0000')";
     private const string NewIdSql = "(lower(hex(randomblob(4))) || '-' || lower(hex(randomblob(2))) || '-4' || substr(lower(hex(randomblob(2))), 2) || '-' "
         + "|| substr('89ab', 1 + (abs(random()) % 4), 1) || substr(lower(hex(randomblob(2))), 2) || '-' || lower(hex(randomblob(6))))";
 
@@ -365,13 +364,12 @@ internal sealed class Interpreter
     {
         NullLiteral => "NULL",
         StringLiteral s => Emitter.Quote(s.Value),
-        IntegerLiteral or NumericLiteral or RealLiteral or MoneyLiteral => ((Literal)e).Value,
+        IntegerLiteral or NumericLiteral or RealLiteral => ((Literal)e).Value,
         UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative } u => "-" + DefaultSql(u.Expression),
         ParenthesisExpression p => DefaultSql(p.Expression),
         FunctionCall f when f.Parameters.Count == 0 && f.CallTarget == null => f.FunctionName.Value.ToLowerInvariant() switch
         {
-            "getutcdate" or "sysutcdatetime" => UtcNowSql,
-            "getdate" or "sysdatetime" => NowSql,
+            "getutcdate" => UtcNowSql,
             "newid" => NewIdSql,
             var other => throw Emitter.NotSupported("DEFAULT " + other + "()"),
         },

@@ -192,10 +192,8 @@ internal static class TSqlValues
         c.CreateFunction<object, object, object>("__tsql_add", (a, b) => Add(N(a), N(b)), true);
         c.CreateFunction<object>("__tsql_newid", () => Guid.NewGuid().ToString("D"), false);
         c.CreateFunction<object>("__tsql_getutcdate", () => DateTime.UtcNow.ToString(DateTimeFormat, Inv), false);
-        c.CreateFunction<object>("__tsql_getdate", () => DateTime.Now.ToString(DateTimeFormat, Inv), false);
         c.CreateFunction<object, object, object, object>("__tsql_dateadd", (p, n, d) => DateAdd(Text(N(p)), N(n), N(d)), true);
         c.CreateFunction<object, object, object>("__tsql_datepart", (p, d) => DatePart(Text(N(p)), N(d)), true);
-        c.CreateFunction<object, object, object, object>("__tsql_datediff", (p, a, b) => DateDiff(Text(N(p)), N(a), N(b)), true);
         c.CreateFunction<object, object, object>("__tsql_convert", (t, v) => Coerce(N(v), Text(N(t))), true);
     }
 
@@ -208,84 +206,28 @@ internal static class TSqlValues
         return ToDouble(a, "float") + ToDouble(b, "float");
     }
 
-    private static string NormPart(string part) => (part ?? "").Trim().ToLowerInvariant() switch
-    {
-        "year" or "yy" or "yyyy" => "year",
-        "quarter" or "qq" or "q" => "quarter",
-        "month" or "mm" or "m" => "month",
-        "dayofyear" or "dy" or "y" => "dayofyear",
-        "day" or "dd" or "d" => "day",
-        "week" or "wk" or "ww" => "week",
-        "weekday" or "dw" or "w" => "weekday",
-        "hour" or "hh" => "hour",
-        "minute" or "mi" or "n" => "minute",
-        "second" or "ss" or "s" => "second",
-        "millisecond" or "ms" => "millisecond",
-        var other => throw new TranslationException("not supported: date part " + other),
-    };
-
+    // DATEADD(day, n, d): the only date part the library adds
     private static object DateAdd(string part, object n, object d)
     {
         if (n == null || d == null) return null;
+        if (!part.Equals("day", StringComparison.OrdinalIgnoreCase)) throw new TranslationException("not supported: DATEADD " + part);
         var text = Text(d);
-        var dt = ParseDate(text);
-        long k = (long)Math.Truncate(ToDouble(n, "int"));
-        var p = NormPart(part);
-        dt = p switch
-        {
-            "year" => dt.AddYears((int)k),
-            "quarter" => dt.AddMonths((int)k * 3),
-            "month" => dt.AddMonths((int)k),
-            "dayofyear" or "day" or "weekday" => dt.AddDays(k),
-            "week" => dt.AddDays(7 * k),
-            "hour" => dt.AddHours(k),
-            "minute" => dt.AddMinutes(k),
-            "second" => dt.AddSeconds(k),
-            _ => dt.AddMilliseconds(k),
-        };
+        var dt = ParseDate(text).AddDays((long)Math.Truncate(ToDouble(n, "int")));
         bool dateOnly = text.Trim().Length == 10;
         return dt.ToString(dateOnly ? DateFormat : DateTimeFormat, Inv);
     }
 
+    // DATEPART(weekday|day|dayofyear, d): the date parts the library reads
     private static object DatePart(string part, object d)
     {
         if (d == null) return null;
         var dt = ParseDate(Text(d));
-        switch (NormPart(part))
+        return part.ToLowerInvariant() switch
         {
-            case "year": return (long)dt.Year;
-            case "quarter": return (long)((dt.Month - 1) / 3 + 1);
-            case "month": return (long)dt.Month;
-            case "dayofyear": return (long)dt.DayOfYear;
-            case "day": return (long)dt.Day;
-            case "weekday": return (long)dt.DayOfWeek + 1; // Sunday = 1 (SQL Server default DATEFIRST 7)
-            case "week":
-                var jan1 = new DateTime(dt.Year, 1, 1);
-                return (long)((dt.DayOfYear + (int)jan1.DayOfWeek - 1) / 7 + 1);
-            case "hour": return (long)dt.Hour;
-            case "minute": return (long)dt.Minute;
-            case "second": return (long)dt.Second;
-            default: return (long)dt.Millisecond;
-        }
-    }
-
-    private static object DateDiff(string part, object a, object b)
-    {
-        if (a == null || b == null) return null;
-        var x = ParseDate(Text(a));
-        var y = ParseDate(Text(b));
-        static long Floor(DateTime t, long ticks) => t.Ticks / ticks;
-        return NormPart(part) switch
-        {
-            "year" => (long)(y.Year - x.Year),
-            "quarter" => (long)((y.Year - x.Year) * 4 + (y.Month - 1) / 3 - (x.Month - 1) / 3),
-            "month" => (long)((y.Year - x.Year) * 12 + y.Month - x.Month),
-            "day" or "dayofyear" or "weekday" => Floor(y, TimeSpan.TicksPerDay) - Floor(x, TimeSpan.TicksPerDay),
-            "week" => (Floor(y, TimeSpan.TicksPerDay) - (long)y.DayOfWeek - Floor(x, TimeSpan.TicksPerDay) + (long)x.DayOfWeek) / 7,
-            "hour" => Floor(y, TimeSpan.TicksPerHour) - Floor(x, TimeSpan.TicksPerHour),
-            "minute" => Floor(y, TimeSpan.TicksPerMinute) - Floor(x, TimeSpan.TicksPerMinute),
-            "second" => Floor(y, TimeSpan.TicksPerSecond) - Floor(x, TimeSpan.TicksPerSecond),
-            _ => Floor(y, TimeSpan.TicksPerMillisecond) - Floor(x, TimeSpan.TicksPerMillisecond),
+            "dayofyear" => (long)dt.DayOfYear,
+            "day" => (long)dt.Day,
+            "weekday" => (long)dt.DayOfWeek + 1, // Sunday = 1 (SQL Server default DATEFIRST 7)
+            _ => throw new TranslationException("not supported: DATEPART " + part),
         };
     }
 }
