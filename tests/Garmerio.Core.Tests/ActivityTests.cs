@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Garmerio.Core.Models;
 using Garmerio.Core.Services;
-using Halide;
 using Xunit;
 
 namespace Garmerio.Core.Tests
@@ -19,15 +18,7 @@ namespace Garmerio.Core.Tests
             this.db = db;
         }
 
-        private async Task<List<string>> Rows(string sql)
-        {
-            var rows = new List<string>();
-            using var reader = new DataReader(sql, Settings.ConnectionString);
-            await reader.ExecuteAsync();
-            while (reader.Read())
-                rows.Add(string.Join("|", reader.GetColumns().Values.Select(v => v is DBNull ? "null" : Convert.ToString(v))));
-            return rows;
-        }
+        private Task<List<string>> Rows(string sql) => db.Rows(sql);
 
         [Fact]
         public async Task SaveActivityStoresDefinedAndCustomTypes()

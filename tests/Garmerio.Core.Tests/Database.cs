@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Garmerio.Core.Models;
 using Garmerio.Core.Services;
+using Halide;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -43,6 +45,17 @@ namespace Garmerio.Core.Tests
         public IPublishedContentService Published => Get<IPublishedContentService>();
 
         public T Get<T>() => Services.GetRequiredService<T>();
+
+        // the rows a query gives, each as its values joined by '|'
+        public async Task<List<string>> Rows(string sql)
+        {
+            var rows = new List<string>();
+            using var reader = new DataReader(sql, Get<ISettingsService>().ConnectionString);
+            await reader.ExecuteAsync();
+            while (reader.Read())
+                rows.Add(string.Join("|", reader.GetColumns().Values.Select(v => v is DBNull ? "null" : Convert.ToString(v))));
+            return rows;
+        }
 
         public void Dispose()
         {

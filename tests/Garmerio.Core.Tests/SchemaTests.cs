@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Garmerio.Core.Models;
 using Garmerio.Core.Models.Attributes;
 using Garmerio.Core.Services;
-using Halide;
 using Xunit;
 
 namespace Garmerio.Core.Tests.V1
@@ -48,19 +47,9 @@ namespace Garmerio.Core.Tests
             this.db = db;
         }
 
-        public static async Task<List<string>> Rows(Database db, string sql)
-        {
-            var rows = new List<string>();
-            using var reader = new DataReader(sql, db.Get<ISettingsService>().ConnectionString);
-            await reader.ExecuteAsync();
-            while (reader.Read())
-                rows.Add(string.Join(" ", reader.GetColumns().Values));
-            return rows;
-        }
+        private Task<List<string>> Rows(string sql) => db.Rows(sql);
 
-        private Task<List<string>> Rows(string sql) => Rows(db, sql);
-
-        public static Task<List<string>> Columns(Database db, string table) => Rows(db, $"SELECT [COLUMN_NAME] FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = '{table}' ORDER BY [ORDINAL_POSITION]");
+        public static Task<List<string>> Columns(Database db, string table) => db.Rows($"SELECT [COLUMN_NAME] FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = '{table}' ORDER BY [ORDINAL_POSITION]");
 
         private Task<List<string>> Columns(string table) => Columns(db, table);
 
@@ -80,7 +69,7 @@ namespace Garmerio.Core.Tests
             Assert.DoesNotContain("ParentUrl", content);
             Assert.Equal("csc_Content", await db.Sql.GetSqlTableFromType(typeof(Article)));
             Assert.Equal("csr_PageViews", await db.Sql.GetSqlTableFromType(typeof(PageViews), SqlService.SqlTypeMode.Report));
-            Assert.Contains("Article csc_Content", await Rows("SELECT [EntityClass], [EntityTypeName] FROM cs__EntityType"));
+            Assert.Contains("Article|csc_Content", await Rows("SELECT [EntityClass], [EntityTypeName] FROM cs__EntityType"));
             Assert.Equal(new[] { "PageViews" }, await Rows("SELECT [ReportType] FROM cs__Report"));
         }
 

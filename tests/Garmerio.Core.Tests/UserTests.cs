@@ -36,12 +36,7 @@ namespace Garmerio.Core.Tests
             return member;
         }
 
-        private async Task<string> Scalar(string sql)
-        {
-            using var reader = new DataReader(sql, Settings.ConnectionString);
-            await reader.ExecuteAsync();
-            return reader.Read() ? reader.GetString("Value") : null;
-        }
+        private async Task<string> Scalar(string sql) => (await db.Rows(sql)).FirstOrDefault();
 
         [Fact]
         public async Task SignInGivesTheUserAndANewToken()
