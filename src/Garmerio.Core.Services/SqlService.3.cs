@@ -205,10 +205,11 @@ namespace Garmerio.Core.Services {
                         var sqlType = SqlTypes(SqlTypeMode.Data).Where(t => childType == t.Type || childType.IsSubclassOf(t.Type)).FirstOrDefault();
                         if (sqlType != null) {
                             string joinCriteria = string.Empty;
+                            string filterCriteria = string.Empty;
                             string selectQuery = string.Empty;
                             var selectCriteria = GetSelectCriteria(childType);
                             if (selectCriteria != null && selectCriteria.Count > 0) {
-                                (joinCriteria, _, selectQuery) = await BuildQuery("c", "s", "c", selectCriteria, service);
+                                (joinCriteria, filterCriteria, selectQuery) = await BuildQuery("c", "s", "c", selectCriteria, service);
                             }
                             using (var typeReader = new DataReader(
                                 $@"
@@ -236,7 +237,7 @@ namespace Garmerio.Core.Services {
                                     s.[EntityId] = r.[ChildId] AND r.[RelationshipType]={await GetSqlStringValue(relationshipType, quotes: true)} AND LOWER(r.[ParentProperty])={await GetSqlStringValue(parentProperty.ToLower(), quotes: true)} {(parentVersion != null ? $"AND r.[ParentVersion]={await GetSqlStringValue(parentVersion, quotes: true)}" : string.Empty)}
                                 INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                                 {joinCriteria}
-                                WHERE r.[ParentId]={await GetSqlStringValue(parentId, quotes: true)} {(showDeleted ? "" : " AND s.[Deleted] = 0")} AND et.[EntityClass]={await GetSqlStringValue(childType.Name, quotes: true)} AND
+                                WHERE r.[ParentId]={await GetSqlStringValue(parentId, quotes: true)} {(showDeleted ? "" : " AND s.[Deleted] = 0")} {filterCriteria} AND et.[EntityClass]={await GetSqlStringValue(childType.Name, quotes: true)} AND
                                 (
                                     SELECT COUNT(*)
                                     FROM [dbo].[{settings.RelationshipTable}] r2

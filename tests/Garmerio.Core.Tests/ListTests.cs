@@ -105,7 +105,7 @@ namespace Garmerio.Core.Tests
         public async Task ListModeRestrictPropertiesAndSelectFields()
         {
             var k = Key();
-            await SaveTree(k);
+            var parent = await SaveTree(k);
             async Task<(string, string, string)> One(ListSettings s, bool restrict)
             {
                 var page = (await db.Content.GetAll<Page>(new() { Q("Name", k + "Parent") }, s, restrictProperties: restrict)).Content.Single();
@@ -114,6 +114,20 @@ namespace Garmerio.Core.Tests
             Assert.Equal((k + "Ann", null, null), await One(null, true));
             Assert.Equal((k + "Ann", "block text", null), await One(new ListSettings(), false));
             Assert.Equal((k + "Ann", "block text", k + "Hero"), await One(new ListSettings { UseListMode = false }, false));
+
+            // the linked object's latest version is selected, in lists, reads and children
+            var author = parent.Authors.DataItems.Single();
+            var holder = await db.Content.Create<Page>();
+            holder.Children.Add(new Page { Name = k + "Linked", AuthorId = author.Id });
+            await db.Content.Save(holder, 1);
+            foreach (var name in new[] { "Bob", "Cy", "Bea" })
+            {
+                author.Name = k + name;
+                await db.Get<IEntityService>().Save(author);
+            }
+            Assert.Equal(k + "Bea", (await One(null, true)).Item1);
+            Assert.Equal(k + "Bea", (await db.Content.GetById<Page>(parent.Id.Value)).AuthorName);
+            Assert.Equal(k + "Bea", (await db.Content.GetChildren<Page>(holder.Id.Value, holder.Version.Value, "Children")).Single().AuthorName);
         }
 
         [Fact]

@@ -302,12 +302,14 @@ namespace Garmerio.Core.Services
 					if (entityType == typeof(T) || entityType.IsSubclassOf(typeof(T)) || typeof(T).IsSubclassOf(entityType))
 					{
 						string joinCriteria = string.Empty;
+						string filterCriteria = string.Empty;
 						string selectQuery = string.Empty;
 						var in_query = GetSelectCriteria(entityType);
 						if (in_query != null && in_query.Count > 0)
 						{
 							var in_join = await BuildQuery("c", "s", "c", in_query, service, 0, false, false, false);
 							joinCriteria = in_join.Item1;
+							filterCriteria = in_join.Item2;
 							selectQuery = in_join.Item3;
 						}
 						var sqlType = SqlTypes(SqlTypeMode.Data).FirstOrDefault(t => entityType == t.Type || entityType.IsSubclassOf(t.Type));
@@ -332,7 +334,7 @@ namespace Garmerio.Core.Services
                             INNER JOIN [dbo].[{settings.StatusTable}] s ON c.Id = s.EntityId AND c.[Version]={(version == null ? (service is IPublishedService ? "s.[PublishedVersion]" : "s.[LatestVersion]") : await GetSqlStringValue(version, true))} 
                             LEFT JOIN [dbo].[{settings.RelationshipTable}] r ON r.[ChildId]=c.[Id] AND r.[ChildVersion]=c.[Version] AND r.[RelationshipType]={await GetSqlStringValue(RelationshipType.ParentToChild, true)}
                             {joinCriteria}
-                            WHERE c.[Id]={await GetSqlStringValue(id, true)} {((showDeleted) ? "" : " AND s.[Deleted]=0")} {((criteria != null) ? string.Join("", (criteria.Select(async c => $" AND [{c.Key}] = {await GetSqlStringValue(c.Value, true)}")).Select(t => t.Result))
+                            WHERE c.[Id]={await GetSqlStringValue(id, true)} {((showDeleted) ? "" : " AND s.[Deleted]=0")} {filterCriteria} {((criteria != null) ? string.Join("", (criteria.Select(async c => $" AND [{c.Key}] = {await GetSqlStringValue(c.Value, true)}")).Select(t => t.Result))
 													: string.Empty
 													)}
                             ORDER BY r.[DateCreated] DESC;
