@@ -17,7 +17,7 @@ namespace Garmerio.Core.Tests
             this.db = db;
         }
 
-        // root > kid > grandkid, with a block and a pointer to a page on the root
+        // root > kid > grandkid and root > sibling, with a block and a pointer to a page on the root
         private async Task<(Page root, Page kid, Page grandkid)> Tree(string slug)
         {
             var root = await db.Content.Create<Page>();
@@ -26,6 +26,7 @@ namespace Garmerio.Core.Tests
             var kid = new Page { Name = "Kid", Slug = "kid" };
             var grandkid = new Page { Name = "Grandkid", Slug = "grandkid" };
             root.Children.Add(kid);
+            root.Children.Add(new Page { Name = "Sibling", Slug = "sibling" });
             root.Blocks.Add(new Block { Text = "block" });
             var pointed = new Page { Name = "Pointed" };
             await db.Content.Save(pointed);
@@ -83,6 +84,8 @@ namespace Garmerio.Core.Tests
             await db.Content.Publish(root, includeDescendants: true);
             Assert.Equal("/site/kid", await db.Content.GetRootUrl(grandkid.Id.Value));
             Assert.Equal(grandkid.Id, await db.Published.GetIdByUrl("/site/kid/grandkid"));
+            Assert.Equal(kid.Id, await db.Published.GetIdByUrl("/site/kid"));
+            Assert.Equal(root.Children.DataItems.Last().Id, await db.Published.GetIdByUrl("/site/sibling"));
             Assert.Equal(root.Id, await db.Published.GetIdByUrl("/SITE"));
             Assert.Null(await db.Published.GetIdByUrl("/kid"));
 

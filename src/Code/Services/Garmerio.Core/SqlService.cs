@@ -34,9 +34,12 @@ namespace Garmerio.Core.Services
                 await reader.ExecuteAsync();
 
                 Guid? parentVersion = null;
+                string parentUrlVar = urlVar;
 
                 while (reader.Read())
                 {
+                    // each child's URL starts from its parent's
+                    urlVar = parentUrlVar;
                     var childId = Guid.Parse(reader["ChildId"]);
 
                     if (!parentVersion.HasValue)
