@@ -9,6 +9,7 @@ using Halide;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace Garmerio.Core.Tests
@@ -33,10 +34,18 @@ namespace Garmerio.Core.Tests
             Assert.IsType<EntityService>(db.Get<IEntityService>());
             Assert.IsType<PublishedEntityService>(db.Get<IPublishedEntityService>());
             Assert.IsType<SqlService>(db.Get<ISqlService>());
-            var settings = db.Get<ISettingsService>();
-            Assert.Equal(db.Configuration["ConnectionStrings:Main"], settings.ConnectionString);
-            Assert.Equal(new byte[128], settings.HMAC128ByteKey);
-            Assert.Null(settings.MediaUrlTemplate);
+            Assert.Equal(db.Configuration["ConnectionStrings:Main"], db.Get<ISettingsService>().ConnectionString);
+
+            var settings = new SettingsService();
+            settings.Configure(null, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:Main"] = "Data Source=main.db",
+                ["Core:MediaUrlTemplate"] = "/files/{id}",
+                ["Core:RichtextMediaUrlTemplate"] = "/rich/{id}",
+                ["Security:HMAC128ByteKey"] = "AQID"
+            }).Build());
+            Assert.Equal(("Data Source=main.db", "/files/{id}", "/rich/{id}"), (settings.ConnectionString, settings.MediaUrlTemplate, settings.RichtextMediaUrlTemplate));
+            Assert.Equal(new byte[] { 1, 2, 3 }, settings.HMAC128ByteKey);
         }
 
         private class Host : IWebHost
