@@ -196,7 +196,7 @@ namespace Garmerio.Core.Services
             foreach (SqlProperty property in properties)
             {
                 object value = property.Property.GetValue(item);
-                if ((value == null && property.DefaultValue != null) || (value == null && property.HasAttribute(typeof(Password))))
+                if (value == null && (property.DefaultValue != null || property.HasAttribute(typeof(Password))))
                 {
                     continue;
                 }
