@@ -224,15 +224,19 @@ namespace Garmerio.Core.Tests
             var parent = await db.Content.Create<Page>();
             parent.Name = k;
             parent.Children.Add(new Page { Name = k + " red fox" });
-            parent.Children.Add(new Page { Name = k + " fox" });
+            parent.Children.Add(new Page { Name = k + " hound", Body = "fox" });
+            parent.Children.Add(new Article { Name = k + " fox article" });
             await db.Content.Save(parent, 1);
             await db.Content.Save(new Page { Name = k + " fox elsewhere" });
-            var fields = new List<SearchField> { new SearchField { Field = "name", Weight = 3 } };
+            var fields = new List<SearchField> { new SearchField { Field = "name", Weight = 3 }, new SearchField { Field = "body" } };
 
-            var under = await db.Content.Search<Content>(fields, "fox \"red fox\"", parent.Id, "children");
-            Assert.Equal(new[] { " fox=3", " red fox=6" }, under.Select(s => ((Content)s.Entity).Name.Substring(k.Length) + "=" + s.Score).OrderBy(s => s));
-            Assert.Equal(" fox, fox elsewhere", Names((await db.Content.Search<Content>(fields, "\"" + k + " fox\"")).Select(s => s.Entity), k));
-            Assert.Empty(await db.Content.Search<Content>(fields, "fox", parent.Id, "blocks"));
+            var under = await db.Content.Search<Page>(fields, "fox \"red fox\"", parent.Id, "children");
+            Assert.All(under, s => Assert.IsType<Page>(s.Entity));
+            Assert.Equal(new[] { " hound=1", " red fox=6" }, under.Select(s => ((Content)s.Entity).Name.Substring(k.Length) + "=" + s.Score).OrderBy(s => s));
+            var all = (await db.Content.Search<Content>(fields, "\"" + k + " fox\"")).Select(s => s.Entity).ToList();
+            Assert.Equal(" fox article, fox elsewhere", Names(all, k));
+            Assert.Equal(new[] { typeof(Article), typeof(Page) }, all.OrderBy(e => ((Content)e).Name).Select(e => e.GetType()));
+            Assert.Empty(await db.Content.Search<Page>(fields, "fox", parent.Id, "blocks"));
         }
 
         [Fact]

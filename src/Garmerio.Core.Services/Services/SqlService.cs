@@ -215,9 +215,9 @@ namespace Garmerio.Core.Services
                 StringBuilder fieldQuery = new StringBuilder();
                 foreach (SearchField field in fields)
                 {
-                    if (field.Type == null || sqlType.Type == field.Type || sqlType.Type.IsSubclassOf(field.Type))
+                    if (field.Type == null || typeof(T) == field.Type || typeof(T).IsSubclassOf(field.Type))
                     {
-                        if (sqlType.Type.GetProperties().Where(p => p.Name.ToLower() == field.Field &&
+                        if (typeof(T).GetProperties().Where(p => p.Name.ToLower() == field.Field &&
                                 (
                                     p.GetCustomAttribute<Searchable>() != null || // explicitly searchable field
                                     p.PropertyType.IsPrimitive || p.PropertyType == typeof(DateTime) || p.PropertyType == typeof(string) || // primitive searchable fields
@@ -260,7 +260,7 @@ namespace Garmerio.Core.Services
                 }
                 string sql =
                     $@"
-                    SELECT c.*, s.*,
+                    SELECT c.*, s.*, et.[EntityClass],
                     (
                         SELECT 
                         (
@@ -275,22 +275,23 @@ namespace Garmerio.Core.Services
                     ) [VersionEverPublished]
                     FROM [dbo].[{table}] c 
                     INNER JOIN [dbo].[{statusTable}] s ON c.Id = s.EntityId AND c.[Version]={version} 
+                    INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                     {sqlJoin}
-                    WHERE s.[Deleted] = 0 AND (0=1{expandedQuery});
+                    WHERE s.[Deleted] = 0 {(typeof(T) == sqlType.Type ? string.Empty : $"AND et.[EntityClass]='{typeof(T).Name}'")} AND (0=1{expandedQuery});
                     ";
                 using (DataReader reader = new DataReader(sql, settings.ConnectionString))
                 {
                     await reader.ExecuteAsync();
                     while (reader.Read())
                     {
-                        T entity = await PopulateEntityFromReader<T>(sqlType.Type, reader, service);
+                        T entity = await PopulateEntityFromReader<T>(Types.Select(t => t.Type).FirstOrDefault(t => t.Name == reader.GetString("EntityClass")), reader, service);
                         await PopulateChildren(entity, 0, 0, service, RelationshipType.Child);
                         int score = 0;
                         foreach (SearchField field in fields)
                         {
-                            if (field.Type == null || sqlType.Type == field.Type || sqlType.Type.IsSubclassOf(field.Type))
+                            if (field.Type == null || typeof(T) == field.Type || typeof(T).IsSubclassOf(field.Type))
                             {
-                                PropertyInfo fieldProperty = sqlType.Type.GetProperties().Where(p => p.Name.ToLower() == field.Field && p.PropertyType == typeof(string)).FirstOrDefault();
+                                PropertyInfo fieldProperty = typeof(T).GetProperties().Where(p => p.Name.ToLower() == field.Field && p.PropertyType == typeof(string)).FirstOrDefault();
                                 if (fieldProperty != null)
                                 {
                                     string fieldValue = fieldProperty.GetValue(entity)?.ToString();
