@@ -234,6 +234,7 @@ namespace Garmerio.Core.Services
                 }
                 object table = sqlType.TableName,
                     statusTable = settings.StatusTable,
+                    lookupTable = settings.EntityLookupTable,
                     version = (service is IPublishedService) ? "s.[PublishedVersion]" : "s.[LatestVersion]",
                     activityTable = settings.ActivityLogTable,
                     publishActivity = await GetSqlStringValue(ActivityType.Publish, true),
@@ -275,7 +276,7 @@ namespace Garmerio.Core.Services
                     ) [VersionEverPublished]
                     FROM [dbo].[{table}] c 
                     INNER JOIN [dbo].[{statusTable}] s ON c.Id = s.EntityId AND c.[Version]={version} 
-                    INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
+                    INNER JOIN [dbo].[{lookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                     {sqlJoin}
                     WHERE s.[Deleted] = 0 {(typeof(T) == sqlType.Type ? string.Empty : $"AND et.[EntityClass]='{typeof(T).Name}'")} AND (0=1{expandedQuery});
                     ";
