@@ -30,7 +30,7 @@ namespace Garmerio.Core.Services
     public partial class SqlService : ISqlService
     {
         // Build SQL parameters
-        private async Task<Tuple<string, string, string>> BuildQuery(string MainTableAlias, string StatusTableAlias, string rootTableAlias, List<QueryParameter> criteria, ICRUDService service, int level = 0, bool userOr = false, bool onlyCount = false, bool deleted = false)
+        private async Task<Tuple<string, string, string>> BuildQuery(string MainTableAlias, string StatusTableAlias, string rootTableAlias, List<QueryParameter> criteria, ICRUDService service, int level = 0, bool userOr = false, bool onlyCount = false, bool deleted = false, string group = "")
         {
             var joinQuery = new StringBuilder();
             var filterQuery = new StringBuilder();
@@ -44,7 +44,7 @@ namespace Garmerio.Core.Services
                     {
                         filterQuery.Append($" {(userOr ? "OR" : "AND")} (1=1");
 
-                        var subquery = await BuildQuery(MainTableAlias, StatusTableAlias, rootTableAlias, parameter.AndGroup, service, level, false, onlyCount, deleted);
+                        var subquery = await BuildQuery(MainTableAlias, StatusTableAlias, rootTableAlias, parameter.AndGroup, service, level, false, onlyCount, deleted, group + "g" + joins++);
                         joinQuery.Append(subquery.Item1);
                         filterQuery.Append(subquery.Item2);
                         selectQuery.Append(subquery.Item3);
@@ -54,7 +54,7 @@ namespace Garmerio.Core.Services
                     {
                         filterQuery.Append($" {(userOr ? "OR" : "AND")} (1=0");
 
-                        var subquery = await BuildQuery(MainTableAlias, StatusTableAlias, rootTableAlias, parameter.OrGroup, service, level, true, onlyCount, deleted);
+                        var subquery = await BuildQuery(MainTableAlias, StatusTableAlias, rootTableAlias, parameter.OrGroup, service, level, true, onlyCount, deleted, group + "g" + joins++);
                         joinQuery.Append(subquery.Item1);
                         filterQuery.Append(subquery.Item2);
                         selectQuery.Append(subquery.Item3);
@@ -74,7 +74,7 @@ namespace Garmerio.Core.Services
                                 // Property is referencing root type 
                                 if (parameter.Operator == QueryOperator.ProperySubqueryEqualTo)
                                 {
-                                    filterQuery.Append($" {(userOr ? "OR" : "AND")} {(parameter.Field == "Deleted" ? "s" : MainTableAlias)}.[{EscapeIdentifier(parameter.Field)}]{parameter.OperationString}{rootTableAlias}.[{EscapeIdentifier(parameter.Value)}]");
+                                    filterQuery.Append($" {(userOr ? "OR" : "AND")} {(parameter.Field == "Deleted" ? StatusTableAlias : MainTableAlias)}.[{EscapeIdentifier(parameter.Field)}]{parameter.OperationString}{rootTableAlias}.[{EscapeIdentifier(parameter.Value)}]");
                                     continue;
                                 }
 
@@ -114,8 +114,8 @@ namespace Garmerio.Core.Services
 
                             if (joinType != null)
                             {
-                                var joinTable = "l" + level + "j" + joins;
-                                var statusJoinTable = "sl" + level + "j" + joins;
+                                var joinTable = "l" + level + group + "j" + joins;
+                                var statusJoinTable = "sl" + level + group + "j" + joins;
                                 if (!onlyCount || parameter.SelectFields == null)
                                 {
                                     if (parameter.RelatedOperator == RelatedOperator.ContainsAll)
@@ -168,7 +168,7 @@ namespace Garmerio.Core.Services
 
                                     if (parameter.RelatedParameters != null && parameter.RelatedParameters.Count > 0)
                                     {
-                                        var subquery = await BuildQuery(joinTable, statusJoinTable, rootTableAlias, parameter.RelatedParameters, service, level + 1, false, onlyCount, deleted);
+                                        var subquery = await BuildQuery(joinTable, statusJoinTable, rootTableAlias, parameter.RelatedParameters, service, level + 1, false, onlyCount, deleted, group + "j" + joins);
                                         if (parameter.RelatedOperator == RelatedOperator.ContainsAll || parameter.RelatedOperator == RelatedOperator.ContainsAllLineage || parameter.RelatedOperator == RelatedOperator.ContainsAllChildren)
                                         {
                                             joinQuery.Append(subquery.Item1);

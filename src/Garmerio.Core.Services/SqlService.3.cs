@@ -91,7 +91,7 @@ namespace Garmerio.Core.Services {
                             to = (dateTo ?? last.Value).AddDays(1 - (dateTo ?? last.Value).DayOfYear);
                             break;
                     }
-                    var current = from;
+                    var current = from.Date;
 
                     var unifiedResult = new ActivityResult() {
                         Counts = new Dictionary<DateTime, int>()

@@ -119,7 +119,7 @@ namespace Garmerio.Core.Services
         {
             var tables = new Dictionary<string, List<SqlColumn>>(StringComparer.OrdinalIgnoreCase);
             using (var reader = new DataReader(@"
-                SELECT c.[TABLE_NAME], c.[COLUMN_NAME], c.[DATA_TYPE], c.[CHARACTER_MAXIMUM_LENGTH], c.[IS_NULLABLE], c.[COLUMN_DEFAULT],
+                SELECT c.[TABLE_NAME], c.[COLUMN_NAME], c.[DATA_TYPE], c.[CHARACTER_MAXIMUM_LENGTH], c.[NUMERIC_PRECISION], c.[NUMERIC_SCALE], c.[IS_NULLABLE], c.[COLUMN_DEFAULT],
                     (SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS tc INNER JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE k ON tc.[CONSTRAINT_NAME] = k.[CONSTRAINT_NAME] WHERE tc.[CONSTRAINT_TYPE] = 'PRIMARY KEY' AND k.[TABLE_NAME] = c.[TABLE_NAME] AND k.[COLUMN_NAME] = c.[COLUMN_NAME]) [PrimaryKey]
                 FROM INFORMATION_SCHEMA.TABLES t INNER JOIN INFORMATION_SCHEMA.COLUMNS c ON c.[TABLE_NAME] = t.[TABLE_NAME]
                 WHERE t.[TABLE_TYPE] = 'BASE TABLE'
@@ -136,7 +136,7 @@ namespace Garmerio.Core.Services
                     tables[reader["TABLE_NAME"]].Add(new SqlColumn
                     {
                         Name = reader["COLUMN_NAME"],
-                        DataType = reader["DATA_TYPE"].ToLower() + (reader.GetValue<int>("CHARACTER_MAXIMUM_LENGTH") == -1 ? "(max)" : string.Empty),
+                        DataType = reader["DATA_TYPE"].ToLower() + (reader.GetValue<int>("CHARACTER_MAXIMUM_LENGTH") == -1 ? "(max)" : reader["DATA_TYPE"].ToLower() == "decimal" ? $"({reader["NUMERIC_PRECISION"]}, {reader["NUMERIC_SCALE"]})" : string.Empty),
                         Nullable = reader["IS_NULLABLE"] == "YES",
                         PrimaryKey = reader.GetValue<int>("PrimaryKey") > 0,
                         Default = !reader.IsNullOrEmpty("COLUMN_DEFAULT")

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Garmerio.Core.Models;
 using Garmerio.Core.Models.Attributes;
@@ -22,7 +23,7 @@ namespace Garmerio.Core.Services
         public Dictionary<Guid, string> UrlMap { get; set; } = new Dictionary<Guid, string>();
 
         // a save is running
-        private volatile bool Saving;
+        private readonly SemaphoreSlim Saving = new SemaphoreSlim(1, 1);
 
         public SqlService(ISettingsService settings, ICacheService CacheService)
         {
@@ -117,7 +118,7 @@ namespace Garmerio.Core.Services
             if (type == typeof(double))
                 return "float";
             if (type == typeof(decimal))
-                return "decimal";
+                return "decimal(28, 8)";
             return null;
         }
 

@@ -99,7 +99,8 @@ namespace Garmerio.Core.Services {
                 } else if (!field.HasAttribute(typeof(Password)) || field.Property.GetValue(entity) != null) {
                     sql.Append($"{(first ? string.Empty : ",")}[{field.Property.Name}]=@u{field.Property.Name}");
                     parameters.Add("@u" + field.Property.Name, field.HasAttribute(typeof(Password)) ? Secrets.ToHash(field.Property.GetValue(entity).ToString(), settings.HMAC128ByteKey) : await GetSqlValue(field.Property.GetValue(entity)));
-                }
+                } else
+                    continue;
                 first = false;
             }
             sql.Append(" WHERE ");
@@ -296,10 +297,7 @@ namespace Garmerio.Core.Services {
             sql.Append("COMMIT TRANSACTION;");
 
             // wait until another request has finished saving
-            while (Saving)
-                Thread.Sleep(50);
-
-            Saving = true;
+            await Saving.WaitAsync();
 
             using (DataReader reader = new DataReader(sql.ToString(), settings.ConnectionString, parameters))
             {
@@ -311,7 +309,7 @@ namespace Garmerio.Core.Services {
                 } catch(Exception e) {
                     sqlException = e;
                 } finally {
-                    Saving = false;
+                    Saving.Release();
                 }
                 if (sqlException != null)
                     throw sqlException;

@@ -65,7 +65,10 @@ CREATE TEMP VIEW IF NOT EXISTS ""__is_COLUMNS"" AS
          WHEN lower(p.type) LIKE '%(max)%' THEN -1
          WHEN lower(trim(substr(p.type, 1, instr(p.type, '(') - 1))) IN ('nvarchar', 'varchar', 'nchar', 'char', 'varbinary', 'binary')
            THEN CAST(substr(p.type, instr(p.type, '(') + 1) AS INTEGER)
-         ELSE NULL END AS CHARACTER_MAXIMUM_LENGTH
+         ELSE NULL END AS CHARACTER_MAXIMUM_LENGTH,
+    -- read for decimal columns: decimal(p, s), or decimal as decimal(18, 0)
+    CASE WHEN instr(p.type, '(') = 0 THEN 18 ELSE CAST(substr(p.type, instr(p.type, '(') + 1) AS INTEGER) END AS NUMERIC_PRECISION,
+    CASE WHEN instr(p.type, ',') = 0 THEN 0 ELSE CAST(trim(substr(p.type, instr(p.type, ',') + 1)) AS INTEGER) END AS NUMERIC_SCALE
   FROM ({UserTables}) t, pragma_table_info(t.name) p;
 CREATE TEMP VIEW IF NOT EXISTS ""__is_TABLE_CONSTRAINTS"" AS
   SELECT 'main' AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || t.name AS CONSTRAINT_NAME, 'dbo' AS TABLE_SCHEMA, t.name AS TABLE_NAME, 'PRIMARY KEY' AS CONSTRAINT_TYPE

@@ -59,6 +59,8 @@ namespace Garmerio.Core.Tests
 
             var days = (await Get(ActivityInterval.Day, by: user)).Counts;
             Assert.Equal(86, days.Count);
+            // a start with a time of day counts from that day
+            Assert.Equal(new[] { (Utc(1, 6), 1), (Utc(1, 7), 0), (Utc(1, 8), 0) }, (await db.Content.GetActivity(types, null, Utc(1, 6).AddHours(9), Utc(1, 8), ActivityInterval.Day, user)).Counts.Select(d => (d.Key, d.Value)));
             Assert.Equal(Utc(1, 6), days.Keys.First());
             Assert.Equal(new[] { Utc(1, 6), Utc(1, 8), Utc(1, 20), Utc(3, 2) }, days.Where(d => d.Value == 1).Select(d => d.Key));
             Assert.Equal(4, days.Values.Sum());

@@ -173,6 +173,9 @@ namespace Garmerio.Core.Tests
                 byAuthor.RelatedOperator = op;
                 Assert.Equal(expected, await Names<Content>(k, byAuthor));
             }
+            // the same join beside a group that holds it
+            byAuthor.RelatedOperator = R.ContainsAll;
+            Assert.Equal("Parent", await Names<Content>(k, byAuthor, new QueryParameter { AndGroup = new() { byAuthor } }));
             Assert.Equal("Art,Block,Hero,Kid", await Names<Content>(k, Related(R.NotContainsAny, typeof(Page), "Children")));
             Assert.Equal("Parent", await Names<Content>(k, Related(R.NotContainsAll, typeof(Page), "Children")));
         }

@@ -23,6 +23,7 @@ namespace Garmerio.Core.Tests.V2
         public string Heading { get; set; }
         public int Stock { get; set; }
         public string Colour { get; set; }
+        public decimal Price { get; set; }
     }
 }
 
@@ -98,9 +99,11 @@ namespace Garmerio.Core.Tests
             // a property added, one renamed
             db.Sql.SetTypes(new[] { typeof(V2.Gadget) });
             await db.Sql.CreateObjects();
-            Assert.Equal(new[] { "Id", "Version", "DateCreated", "LastUpdated", "Heading", "Stock", "Colour" }, await Columns("csc_Gadget"));
+            Assert.Equal(new[] { "Id", "Version", "DateCreated", "LastUpdated", "Heading", "Stock", "Colour", "Price" }, await Columns("csc_Gadget"));
             var read = await entities.GetById<V2.Gadget>(gadget.Id.Value);
             Assert.Equal(("Lamp", 3), (read.Heading, read.Stock));
+            // a decimal keeps its fraction
+            Assert.Contains("Price|decimal|28|8", await db.Rows("SELECT [COLUMN_NAME], [DATA_TYPE], [NUMERIC_PRECISION], [NUMERIC_SCALE] FROM INFORMATION_SCHEMA.COLUMNS WHERE [TABLE_NAME] = 'csc_Gadget'"));
 
             // a property removed: its column stays until DeleteRemovedObjects
             db.Sql.SetTypes(new[] { typeof(V3.Gadget) });

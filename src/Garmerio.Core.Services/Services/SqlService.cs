@@ -227,7 +227,7 @@ namespace Garmerio.Core.Services
                         {
                             foreach (string term in terms)
                             {
-                                fieldQuery.Append($" OR c.[{field.Field}] LIKE '%{term.Replace("%", "%%").Replace("'", "''")}%'");
+                                fieldQuery.Append($" OR c.[{field.Field}] LIKE '%{term.Replace("%", "[%]").Replace("'", "''")}%'");
                             }
                         }
                     }

@@ -255,7 +255,7 @@ namespace Garmerio.Core.Services
                     await reader.ExecuteAsync();
                     if (reader.Read())
                     {
-                        count = reader.GetValue<long>("count");
+                        count += reader.GetValue<long>("count");
                     }
                 }
             }
