@@ -119,6 +119,12 @@ namespace Garmerio.Core.Tests
             var resorted = await db.Content.GetById<Page>(parent.Id.Value, levels: 1);
             Assert.NotEqual(sorted.Version, resorted.Version);
             Assert.Equal(new[] { "Two", "One" }, resorted.Children.Select(c => c.Name));
+
+            // a child added to a list not yet read joins the others
+            var grown = await db.Content.GetById<Page>(parent.Id.Value);
+            grown.Children.Add(new Page { Name = "Four", SortOrder = 9 });
+            await db.Content.Save(grown, 1);
+            Assert.Equal(new[] { "Two", "One", "Four" }, (await db.Content.GetById<Page>(parent.Id.Value, levels: 1)).Children.Select(c => c.Name));
         }
 
         [Fact]

@@ -58,14 +58,15 @@ namespace Garmerio.Core.Models
             Add(item, true);
         }
 
-        // populated: the item is whole; items added as references only leave the list to be loaded when read
+        // populated: the item is whole, and joins the parent's children, loaded first; items added as references only leave the list to be loaded when read
         public void Add(T item, bool populated)
         {
-            if (!allowDuplicates && items.Any(i => IsSame(i, item)))
+            var list = populated ? Items : items;
+            if (!allowDuplicates && list.Any(i => IsSame(i, item)))
             {
                 return;
             }
-            items.Add(item);
+            list.Add(item);
             Populated |= populated;
         }
 
