@@ -94,6 +94,16 @@ namespace Garmerio.Core.Tests
             Assert.Equal(("Logo", "image/svg", 0, svgData.Length), (read.Name, read.MimeType, read.Width, (int)read.FileSize));
             Assert.Equal(svgData, await Media.GetFileContents(read));
 
+            // no encoder for TIFF: stored as it came
+            using (var tiff = new MemoryStream())
+            {
+                using (var drawn = new Image<Rgba32>(3, 2)) drawn.SaveAsTiff(tiff);
+                var scan = new Image { Filename = "scan.tif", FileData = tiff.ToArray() };
+                await Media.Save(scan);
+                Assert.Equal("image/tiff", (await Media.GetById<Image>(scan.Id.Value)).MimeType);
+                Assert.Equal(tiff.ToArray(), await Media.GetFileContents(scan));
+            }
+
             foreach (var (name, mime) in new[] { ("a.PDF", "application/pdf"), ("b.xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"), ("c.dat", "application/octet-stream") })
             {
                 var doc = new Image { Filename = name, FileData = new byte[] { 1, 2, 3 } };
@@ -127,6 +137,9 @@ namespace Garmerio.Core.Tests
             Assert.Equal("application/zip", (await Media.GetById<Image>(scorm.Id.Value)).MimeType);
             Assert.Equal("start", File.ReadAllText(Path.Combine(dir, "course", "start.html")));
             Assert.Contains("location.href = 'course/start.html';", File.ReadAllText(Path.Combine(dir, "index.html")));
+            // saved again with the same id over the folders the first zip made
+            await Media.Save(scorm, Zip(("course/start.html", "again")));
+            Assert.Equal("again", File.ReadAllText(Path.Combine(dir, "course", "start.html")));
 
             var site = new Image { Filename = "site.zip", FileData = Zip(("site/web/index.html", "home")) };
             await Media.Save(site);
@@ -136,6 +149,10 @@ namespace Garmerio.Core.Tests
             var plain = new Image { Filename = "plain.zip", FileData = Zip(("index.html", "own"), ("a.txt", "a")) };
             await Media.Save(plain);
             Assert.Equal("own", File.ReadAllText(Path.Combine(await Media.GetDirectory(plain.Id.Value), "index.html")));
+
+            var home = new Image { Filename = "home.zip", FileData = Zip(("imsmanifest.xml", manifest.Replace("course/start", "index")), ("index.html", "own")) };
+            await Media.Save(home);
+            Assert.Equal("own", File.ReadAllText(Path.Combine(await Media.GetDirectory(home.Id.Value), "index.html")));
         }
 
         [Fact]
@@ -161,6 +178,7 @@ namespace Garmerio.Core.Tests
             var read = await Media.GetById<Image>(photo.Id.Value);
             var dir = await Media.GetDirectory(photo.Id.Value);
             Assert.Equal(File.ReadAllBytes(await Media.GetPath(read)), await Media.GetImageContentsById(photo.Id.Value));
+            Assert.Null(await Media.GetImageContentsById(Guid.NewGuid(), 20));
 
             var small = await Media.GetImageContentsById(photo.Id.Value, 20);
             using (var img = await Media.GetImage(small))

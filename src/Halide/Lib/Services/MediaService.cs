@@ -94,15 +94,14 @@ namespace Garmerio.Core.Services
         {
             // try to open as an image
             System.Drawing.Image img = null;
-            using (var ms = new MemoryStream(fileData))
+            // the stream is left open: GDI+ reads from it for the image's lifetime
+            var ms = new MemoryStream(fileData);
+            try
             {
-                try
-                {
-                    img = System.Drawing.Image.FromStream(ms);
-                }
-                catch (ArgumentException)
-                {
-                }
+                img = System.Drawing.Image.FromStream(ms);
+            }
+            catch (ArgumentException)
+            {
             }
 
             return await Task.Run(() => { return img; });
@@ -186,7 +185,7 @@ namespace Garmerio.Core.Services
             Directory.CreateDirectory(serverPath);
 
             // delete existing files in directory if object is being saved with the same id
-            foreach (string f in Directory.GetFiles(serverPath))
+            foreach (string f in Directory.GetFiles(serverPath, "*", SearchOption.AllDirectories))
             {
                 File.Delete(f);
             }
@@ -198,8 +197,8 @@ namespace Garmerio.Core.Services
             {
                 entity.MimeType = imageType.MimeType;
 
-                // only manipulate the image if it's not an SVG
-                if (entity.MimeType != "image/svg")
+                // only manipulate the image if there's an encoder for its type (not SVG, ICO, TIFF, EMF or WMF)
+                if (imageType.Encoder != null)
                 {
                     // manipulate image
                     using (var image = SixLabors.ImageSharp.Image.Load(fileData))
@@ -298,7 +297,7 @@ namespace Garmerio.Core.Services
                     var resource = imsManifest.Descendants().FirstOrDefault(d => d.Name.LocalName == "resource");
                     if (resource != null)
                     {
-                        weblink = resource.Attribute("href").Value;
+                        weblink = resource.Attribute("href")?.Value;
                     }
                 }
 
@@ -315,7 +314,8 @@ namespace Garmerio.Core.Services
                     }
                 }
 
-                if (weblink != null)
+                // an entry that is index.html itself keeps its own content
+                if (weblink != null && weblink.ToLower() != "index.html")
                 {
                     // copy the content to index.html
                     string weblinkContent = $@"
@@ -401,6 +401,11 @@ namespace Garmerio.Core.Services
                 return await GetFileContents(media);
             }
 
+            if (media == null)
+            {
+                return null;
+            }
+
             string file = Directory.GetFiles(await GetDirectory(media.Id.Value), media.Id.ToString().Replace("-", string.Empty) + ".*").FirstOrDefault();
             if (string.IsNullOrEmpty(file))
             {
@@ -423,32 +428,40 @@ namespace Garmerio.Core.Services
             System.Drawing.Image img = await GetImage(media);
             if (img != null)
             {
-                // resize
-                if (size != null)
+                try
                 {
-                    img = Images.ResizeImage(img, (int)size, 0);
-                }
-
-                using (MemoryStream ms = new MemoryStream())
-                {
-                    if (quality != null)
+                    // resize
+                    if (size != null)
                     {
-                        // get codec info
-                        var encoderParameters = new EncoderParameters(1);
-                        encoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-                        img.Save(ms, Images.GetCodecInfo(media.Filename), encoderParameters);
-                    }
-                    else
-                    {
-                        img.Save(ms, GetImageType(media.MimeType ?? media.Filename ?? "image/jpeg").Format);
+                        var original = img;
+                        img = Images.ResizeImage(original, (int)size, 0);
+                        original.Dispose();
                     }
 
-                    ret = ms.ToArray();
-                }
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        if (quality != null)
+                        {
+                            // get codec info
+                            var encoderParameters = new EncoderParameters(1);
+                            encoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                            img.Save(ms, Images.GetCodecInfo(media.Filename), encoderParameters);
+                        }
+                        else
+                        {
+                            img.Save(ms, GetImageType(media.MimeType ?? media.Filename ?? "image/jpeg").Format);
+                        }
 
-                // cache result on disk for next time
-                File.WriteAllBytes(alteredFile, ret);
-                img.Dispose();
+                        ret = ms.ToArray();
+                    }
+
+                    // cache result on disk for next time
+                    File.WriteAllBytes(alteredFile, ret);
+                }
+                finally
+                {
+                    img.Dispose();
+                }
             }
 
             return ret;
