@@ -6,30 +6,12 @@ namespace Garmerio.Core.Models
     public enum RelationshipType
     {
         None = 0,
-
+        // PointerList, PointerItem: links to entities that live on their own
         Pointer = 1,
-        Pointers = Pointer,
-        ParentToPointer = Pointer,
-        Link = Pointer,
-        Reference = Pointer,
-
+        // EntityList, EntityItem: child entities
         Entity = 2,
-        Child = Entity,
-        Parent = Entity,
-        ParentChild = Entity,
-        ParentToChild = Entity,
-        Nested = Entity,
-        HasPage = Entity,
-        Content = Entity,
-        Dependent = Entity,
-        ManyToOne = Entity,
-
+        // PropertyList, PropertyItem: items stored with their parent's versions
         Property = 4,
-        Properties = Property,
-        ParentToPropertyItem = Property,
-        BlockProperty = Property,
-        ValuePair = Property,
-
         All = Pointer | Entity | Property
     }
 
@@ -38,10 +20,7 @@ namespace Garmerio.Core.Models
         Created = 1,
         Updated = 2,
         Published = 3,
-        Publish = Published,
-        SavedPublished = Published,
         Unpublished = 4,
-        Unpublish = Unpublished,
         Delete = 5,
         Undelete = 6
     }
@@ -76,7 +55,6 @@ namespace Garmerio.Core.Models
     public enum RelatedOperator
     {
         ContainsAll,
-        AND = ContainsAll,
         ContainsAny,
         ContainsCount,
         ContainsAllChildren,

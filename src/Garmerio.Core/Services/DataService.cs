@@ -72,7 +72,7 @@ namespace Garmerio.Core.Services
             return await sql.GetAllEntities<S>(this, criteria, listSettings, showDeleted, parentId, parentVersion, parentProperty, parentPropertyType, searchQuery, searchFields, restrictProperties, allowDuplicates);
         }
 
-        public async Task Save<S>(S entity, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.ManyToOne) where S : T
+        public async Task Save<S>(S entity, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity) where S : T
         {
             if (entity.Id == null)
             {
@@ -168,7 +168,7 @@ namespace Garmerio.Core.Services
             }
         }
 
-        public async Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.ManyToOne, int sortOrder = 0)
+        public async Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.Entity, int sortOrder = 0)
         {
             await sql.AddRelationship(parent, child, parentProperty, relationshipType, sortOrder);
         }
@@ -271,7 +271,7 @@ namespace Garmerio.Core.Services
             return await sql.GetData<S>(this, includeDefaultType, selectSql, fromSql, whereSql, groupSql, groupId, orderSql, start, total);
         }
 
-        public async Task<DataEntity> CloneEntity(Guid id, string name = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.ManyToOne)
+        public async Task<DataEntity> CloneEntity(Guid id, string name = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity)
         {
             DataEntity entity = await sql.GetEntity<DataEntity>(id, this, null, int.MaxValue);
             if (entity == null)

@@ -16,14 +16,14 @@ namespace Garmerio.Core.Services
         Task<long> GetCount<S>() where S : T, new();
         Task<ListResult<S>> GetAll<S>(List<QueryParameter> criteria = null, ListSettings listSettings = null, bool showDeleted = false, Guid? parentId = null, Guid? parentVersion = null, string parentProperty = null, Type parentPropertyType = null, string searchQuery = null, List<SearchField> searchFields = null, bool restrictProperties = true, bool allowDuplicates = false) where S : DataEntity, new();
 
-        Task Save<S>(S entity, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Dependent) where S : T;
+        Task Save<S>(S entity, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity) where S : T;
         Task Delete(DataEntity entity, Guid? userId = null);
         Task Delete(Guid id, Guid? userId = null);
         Task DeleteAll(Guid[] ids, Guid? userId = null);
         Task Undelete(DataEntity entity, Guid? userId = null);
         Task Undelete(Guid id, Guid? userId = null);
 
-        Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.Dependent, int sortOrder = 0);
+        Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.Entity, int sortOrder = 0);
         Task RemoveRelationship(DataEntity parent, DataEntity child);
         Task SortChildren(DataEntity parent);
 
@@ -63,7 +63,7 @@ namespace Garmerio.Core.Services
 
         Task<ListResult<S>> GetData<S>(bool includeDefaultType = true, string selectSql = null, string fromSql = null, string whereSql = null, string groupSql = null, string groupId = null, string orderSql = null, int start = 0, int? total = null);
 
-        Task<DataEntity> CloneEntity(Guid id, string name = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Dependent);
+        Task<DataEntity> CloneEntity(Guid id, string name = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity);
         #endregion
     }
 }

@@ -18,7 +18,7 @@ namespace Garmerio.Core.Services
         Task<byte[]> GetFileContentsById(Guid id);
         Task<byte[]> GetFileContents(Media media);
         bool IsImage(Media media);
-        Task Save<T>(T entity, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.ParentChild | RelationshipType.Reference) where T : Media;
-        Task Save<T>(T entity, byte[] fileData, int[] crop = null, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.ParentChild | RelationshipType.Reference) where T : Media;
+        Task Save<T>(T entity, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity | RelationshipType.Pointer) where T : Media;
+        Task Save<T>(T entity, byte[] fileData, int[] crop = null, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity | RelationshipType.Pointer) where T : Media;
     }
 }

@@ -21,8 +21,8 @@ namespace Garmerio.Core.Services
         Task CreateObjects();
         Task DeleteRemovedObjects();
         Task GenerateDefaultSettings(IEntityService entity);
-        Task SaveEntity(DataEntity entity, ICRUDService service, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.ParentChild);
-        Task<T> GetEntity<T>(Guid id, ICRUDService service, Guid? version = null, int levels = 0, RelationshipType relationshipTypes = RelationshipType.Reference | RelationshipType.ParentChild, Type[] loadTypes = null, Dictionary<string, object> criteria = null, bool showDeleted = false) where T : DataEntity, new();
+        Task SaveEntity(DataEntity entity, ICRUDService service, int levels = 0, Guid? userId = null, Guid? parentId = null, string parentProperty = null, RelationshipType parentRelationship = RelationshipType.Entity);
+        Task<T> GetEntity<T>(Guid id, ICRUDService service, Guid? version = null, int levels = 0, RelationshipType relationshipTypes = RelationshipType.Pointer | RelationshipType.Entity, Type[] loadTypes = null, Dictionary<string, object> criteria = null, bool showDeleted = false) where T : DataEntity, new();
         Task<EntityList<DataEntity>> GetAllVersions(Guid id, ICRUDService service, int levels = 0);
         Task<EntityList<T>> GetChildren<T>(Guid parentId, Guid? parentVersion, ICRUDService service, string parentProperty, bool fillEntities = true, Type[] loadTypes = null, int levels = 0, bool showDeleted = false) where T : DataEntity, new();
         Task<long> GetEntityCount<T>(ICRUDService service) where T : DataEntity, new();
@@ -33,7 +33,7 @@ namespace Garmerio.Core.Services
         Task Delete(Guid id, Guid? userId = null);
         Task DeleteAll(Guid[] ids, Guid? userId = null);
         Task Undelete(Guid id, Guid? userId = null);
-        Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.ParentChild, int sortOrder = 0);
+        Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.Entity, int sortOrder = 0);
         Task RemoveRelationship(DataEntity parent, DataEntity child);
         Task SortChildren(DataEntity parent, ICRUDService service);
         Task<EntityList<DataEntity>> GetLineage(DataEntity item, DataEntity ancestor);

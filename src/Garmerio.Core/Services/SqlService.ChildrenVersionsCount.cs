@@ -16,7 +16,7 @@ namespace Garmerio.Core.Services
 {
     public partial class SqlService : ISqlService
     {
-        private async Task PopulateChildren(DataEntity entity, int level, int totalLevels, ICRUDService service, RelationshipType relationshipTypes = RelationshipType.Content | RelationshipType.Properties | RelationshipType.Pointers, Type[] loadTypes = null, bool showDeleted = false, bool restrictProperties = false, bool listMode = false)
+        private async Task PopulateChildren(DataEntity entity, int level, int totalLevels, ICRUDService service, RelationshipType relationshipTypes = RelationshipType.Entity | RelationshipType.Property | RelationshipType.Pointer, Type[] loadTypes = null, bool showDeleted = false, bool restrictProperties = false, bool listMode = false)
         {
             if (entity == null)
                 return;
@@ -44,16 +44,16 @@ namespace Garmerio.Core.Services
                     continue;
 
                 if ((level > 0 && propertyType == typeof(EntityList<>) &&
-                        relationshipTypes.HasFlag(RelationshipType.Content)) ||
+                        relationshipTypes.HasFlag(RelationshipType.Entity)) ||
                     ((level > 0 || !restrictProperties && (listMode || totalLevels == 0) || (loadTypes != null && loadTypes.Contains(entity.GetType()))) && propertyType == typeof(PropertyList<>) &&
                         (
                             (loadTypes != null && loadTypes.Contains(entity.GetType())) ||
-                            relationshipTypes.HasFlag(RelationshipType.Properties)
+                            relationshipTypes.HasFlag(RelationshipType.Property)
                         )
                     ) ||
                     ((level > 0 || !restrictProperties && totalLevels == 0) && propertyType == typeof(PointerList<>) &&
                         (
-                            relationshipTypes.HasFlag(RelationshipType.Pointers)
+                            relationshipTypes.HasFlag(RelationshipType.Pointer)
                         )
                     )
                    )
@@ -107,18 +107,18 @@ namespace Garmerio.Core.Services
                     continue;
 
                 if ((level > 0 && propertyType == typeof(EntityItem<>) &&
-                        relationshipTypes.HasFlag(RelationshipType.Content)) ||
+                        relationshipTypes.HasFlag(RelationshipType.Entity)) ||
                     ((level > 0 || !restrictProperties || entityType.IsSubclassOf(typeof(Media)) || (loadTypes != null && loadTypes.Contains(entity.GetType()))) &&
                     propertyType == typeof(PropertyItem<>) &&
                         (
                             (loadTypes != null && loadTypes.Contains(entity.GetType())) ||
-                            relationshipTypes.HasFlag(RelationshipType.Properties)
+                            relationshipTypes.HasFlag(RelationshipType.Property)
                         )
                     ) ||
                     ((level > 0 || !restrictProperties && totalLevels == 0 || entityType.IsSubclassOf(typeof(User))) &&
                     propertyType == typeof(PointerItem<>) &&
                         (
-                            relationshipTypes.HasFlag(RelationshipType.Pointers)
+                            relationshipTypes.HasFlag(RelationshipType.Pointer)
                         )
                     )
                    )

@@ -26,7 +26,7 @@ namespace Garmerio.Core.Services
                 SELECT r.[ChildId], r.[RelationshipType], r.[ParentVersion]
                 FROM [dbo].[{RelationshipTable}] r
                 INNER JOIN [dbo].[{StatusTable}] s ON r.[ParentId] = s.[EntityId] AND r.[ParentVersion] = s.[LatestVersion]
-                WHERE s.[EntityId] = {entityIdVar} AND r.[RelationshipType] != {await GetSqlStringValue(RelationshipType.Reference)} {(onlyAlreadyPublished ? "AND s.[PublishedVersion] IS NOT NULL" : string.Empty)}
+                WHERE s.[EntityId] = {entityIdVar} AND r.[RelationshipType] != {await GetSqlStringValue(RelationshipType.Pointer)} {(onlyAlreadyPublished ? "AND s.[PublishedVersion] IS NOT NULL" : string.Empty)}
                 ";
 
             using (var reader = new DataReader(sqlString, settings.ConnectionString))
@@ -54,7 +54,7 @@ namespace Garmerio.Core.Services
                     var relationshipType = (RelationshipType)reader.GetValue<int>("RelationshipType");
 
                     // calculate page URL if was page relationship
-                    if (relationshipType == RelationshipType.HasPage)
+                    if (relationshipType == RelationshipType.Entity)
                     {
                         var newUrlVar = "Url" + childId.ToString().Replace("-", "").ToLower();
                         sql.Append($"DECLARE @{newUrlVar} nvarchar(max) = (SELECT TOP 1 @{urlVar} + (CASE WHEN {(includeChildren & process & published ? "[LatestSlug]" : "[PublishedSlug]")} IS NULL OR {(includeChildren & process & published ? "[LatestSlug]" : "[PublishedSlug]")}='' THEN '' ELSE '/' + {(includeChildren & process & published ? "[LatestSlug]" : "[PublishedSlug]")} END) FROM [dbo].[{settings.StatusTable}] WHERE [EntityId] = {await GetSqlStringValue(childId)});");
@@ -65,11 +65,11 @@ namespace Garmerio.Core.Services
                     if (process)
                     {
                         // process children etc
-                        if (includeChildren || relationshipType == RelationshipType.BlockProperty)
+                        if (includeChildren || relationshipType == RelationshipType.Property)
                         {
                             sql.Append($@"
                             UPDATE [dbo].[{settings.StatusTable}] 
-                            SET [PublishedVersion]={(published ? "[LatestVersion]" : "null")}, [PublishedSlug]={(published ? "[LatestSlug]" : "null")}, [PublishedName]={(published ? "[LatestName]" : "null")}, [Url]=(CASE WHEN [LatestSlug] IS NULL OR [LatestSlug]='' THEN '' ELSE {(relationshipType == RelationshipType.HasPage && published ? "@" + urlVar : "''")} END) 
+                            SET [PublishedVersion]={(published ? "[LatestVersion]" : "null")}, [PublishedSlug]={(published ? "[LatestSlug]" : "null")}, [PublishedName]={(published ? "[LatestName]" : "null")}, [Url]=(CASE WHEN [LatestSlug] IS NULL OR [LatestSlug]='' THEN '' ELSE {(relationshipType == RelationshipType.Entity && published ? "@" + urlVar : "''")} END) 
                             WHERE [EntityId]={await GetSqlStringValue(childId)};
                             ");
 
@@ -77,7 +77,7 @@ namespace Garmerio.Core.Services
                             {
                                 sql.Append($@"
                                 INSERT INTO [dbo].[{settings.ActivityLogTable}] ([ActivityId], [ActivityType], [ActivityDate], [UserId], [EntityId], [EntityTypeId], [EntityVersion])
-                                SELECT newid(), {await GetSqlStringValue(published ? ActivityType.Publish : ActivityType.Unpublish)}, getutcdate(), {await GetSqlStringValue(userId)}, [EntityId], [EntityTypeId], [LatestVersion]
+                                SELECT newid(), {await GetSqlStringValue(published ? ActivityType.Published : ActivityType.Unpublished)}, getutcdate(), {await GetSqlStringValue(userId)}, [EntityId], [EntityTypeId], [LatestVersion]
                                 FROM [dbo].[{settings.StatusTable}]
                                 WHERE [EntityId]={await GetSqlStringValue(childId)};
                                 ");
@@ -89,7 +89,7 @@ namespace Garmerio.Core.Services
                     }
 
                     // continue recursion
-                    if (relationshipType == RelationshipType.HasPage)
+                    if (relationshipType == RelationshipType.Entity)
                     {
                         sql.Append($@"
                             UPDATE [dbo].[{settings.StatusTable}] 
@@ -107,7 +107,7 @@ namespace Garmerio.Core.Services
                         UPDATE s
                         SET s.[Deleted] = 1
                         FROM [dbo].[{settings.StatusTable}] s
-                        INNER JOIN [dbo].[{settings.RelationshipTable}] r ON s.[EntityId] = r.[ChildId] AND r.[ParentId] = {await GetSqlStringValue(id)} AND r.[RelationshipType] = {await GetSqlStringValue(RelationshipType.BlockProperty)}
+                        INNER JOIN [dbo].[{settings.RelationshipTable}] r ON s.[EntityId] = r.[ChildId] AND r.[ParentId] = {await GetSqlStringValue(id)} AND r.[RelationshipType] = {await GetSqlStringValue(RelationshipType.Property)}
                         WHERE s.[Deleted] = 0 AND
                         (
                             SELECT COUNT(*)
@@ -222,7 +222,7 @@ namespace Garmerio.Core.Services
                 SELECT r.[ChildId]
                 FROM [dbo].[{RelationshipTable}] r
                 INNER JOIN [dbo].[{StatusTable}] s ON r.[ParentId] = s.[EntityId] AND r.[ParentVersion] = s.[LatestVersion]
-                WHERE s.[EntityId] = {entityIdVar} AND r.[RelationshipType] = {await GetSqlStringValue(RelationshipType.BlockProperty)}
+                WHERE s.[EntityId] = {entityIdVar} AND r.[RelationshipType] = {await GetSqlStringValue(RelationshipType.Property)}
                 ";
 
             var properties = new List<Guid>();
@@ -291,16 +291,16 @@ namespace Garmerio.Core.Services
 
                         sql.Append($@"
                             SELECT @count=COUNT(*) FROM [dbo].[{settings.RelationshipTable}] 
-                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(newParentVersion.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(newParentVersion.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.HasPage)};
+                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(newParentVersion.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(newParentVersion.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)};
                             IF (@count = 0)
                                 INSERT INTO [dbo].[{settings.RelationshipTable}]
                                 ([ChildId], [ChildVersion], [ParentId], [ParentVersion], [ParentProperty], [RelationshipType], [SortOrder])
                                 VALUES
-                                ({await GetSqlStringValue(child.Id.Value)}, {await GetSqlStringValue(child.Version.Value)}, {await GetSqlStringValue(newParentVersion.Id.Value)}, {await GetSqlStringValue(newParentVersion.Version.Value)}, {await GetSqlStringValue(property.Name)}, {await GetSqlStringValue(RelationshipType.HasPage)}, {await GetSqlStringValue(child.SortOrder)});
+                                ({await GetSqlStringValue(child.Id.Value)}, {await GetSqlStringValue(child.Version.Value)}, {await GetSqlStringValue(newParentVersion.Id.Value)}, {await GetSqlStringValue(newParentVersion.Version.Value)}, {await GetSqlStringValue(property.Name)}, {await GetSqlStringValue(RelationshipType.Entity)}, {await GetSqlStringValue(child.SortOrder)});
                             ELSE
                                 UPDATE [dbo].[{settings.RelationshipTable}]
                                 SET [SortOrder]={await GetSqlStringValue(child.SortOrder)}
-                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(newParentVersion.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(newParentVersion.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.HasPage)};
+                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(newParentVersion.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(newParentVersion.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)};
                             ");
                     }
                 }
@@ -315,7 +315,7 @@ namespace Garmerio.Core.Services
             }
         }
 
-        public async Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.HasPage, int sortOrder = 0)
+        public async Task AddRelationship(DataEntity parent, DataEntity child, string parentProperty, RelationshipType relationshipType = RelationshipType.Entity, int sortOrder = 0)
         {
             var sql = $@"
                 DECLARE @count int = (

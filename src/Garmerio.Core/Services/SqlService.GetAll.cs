@@ -115,7 +115,7 @@ namespace Garmerio.Core.Services
                     settings.EntityLookupTable, //2
                     (service is IPublishedService ? "s.[PublishedVersion]" : "s.[LatestVersion]"),//3
                     settings.ActivityLogTable, //4
-                    await GetSqlStringValue(ActivityType.SavedPublished, true), //5
+                    await GetSqlStringValue(ActivityType.Published, true), //5
                     from, //6
                     (showDeleted ? "" : " AND s.[Deleted] = 0"), //7
                     string.Empty, //8

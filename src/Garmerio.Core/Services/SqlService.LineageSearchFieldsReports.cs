@@ -39,7 +39,7 @@ namespace Garmerio.Core.Services
                 statusTable = settings.StatusTable,
                 currentId = await GetSqlStringValue(item.Id, true),
                 currentVersion = await GetSqlStringValue(item.Version, true),
-                parentChildRelation = await GetSqlStringValue(RelationshipType.Parent, true);
+                parentChildRelation = await GetSqlStringValue(RelationshipType.Entity, true);
 
             #region Find all possible parent-versions that have this entity as a child [only latest parent versions]
             sql =
@@ -105,7 +105,7 @@ namespace Garmerio.Core.Services
             string relationshipTable = settings.RelationshipTable,
                 statusTable = settings.StatusTable,
                 currentId = await GetSqlStringValue(id, true),
-                parentChildRelation = await GetSqlStringValue(RelationshipType.Parent, true);
+                parentChildRelation = await GetSqlStringValue(RelationshipType.Entity, true);
 
             #region Find all possible parent-versions that have this entity as a child [only latest parent versions]
             sql =
@@ -168,7 +168,7 @@ namespace Garmerio.Core.Services
                 statusTable = settings.StatusTable,
                 entityTable = settings.EntityLookupTable,
                 currentId = await GetSqlStringValue(entityId, true),
-                parentChildRelation = await GetSqlStringValue(RelationshipType.Parent, true);
+                parentChildRelation = await GetSqlStringValue(RelationshipType.Entity, true);
             sql =
                 $@"
                 SELECT TOP 1 r.[ParentId], r.[ParentVersion], et.[EntityTypeName], s.{((service is IPublishedService) ? "[PublishedName]" : "[LatestName]")} [Name]
@@ -237,7 +237,7 @@ namespace Garmerio.Core.Services
                     lookupTable = settings.EntityLookupTable,
                     version = (service is IPublishedService) ? "s.[PublishedVersion]" : "s.[LatestVersion]",
                     activityTable = settings.ActivityLogTable,
-                    publishActivity = await GetSqlStringValue(ActivityType.Publish, true),
+                    publishActivity = await GetSqlStringValue(ActivityType.Published, true),
                     expandedQuery = fieldQuery.ToString();
                 string sqlJoin;
                 if (parentId != null)
@@ -286,7 +286,7 @@ namespace Garmerio.Core.Services
                     while (reader.Read())
                     {
                         T entity = await PopulateEntityFromReader<T>(Types.Select(t => t.Type).FirstOrDefault(t => t.Name == reader.GetString("EntityClass")), reader, service);
-                        await PopulateChildren(entity, 0, 0, service, RelationshipType.Child);
+                        await PopulateChildren(entity, 0, 0, service, RelationshipType.Entity);
                         int score = 0;
                         foreach (SearchField field in fields)
                         {

@@ -137,7 +137,7 @@ namespace Garmerio.Core.Services
 									data.Version = Guid.Parse(reader["ChildVersion"]);
 									data.ParentProperty = property.Name;
 									data.SortOrder = reader.GetValue<int>("SortOrder");
-									data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.ParentToChild : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.ParentToPropertyItem : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.ParentToPointer : RelationshipType.ParentToChild;
+									data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Entity : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.Pointer : RelationshipType.Entity;
 									property.PropertyType.GetMethod("Add", new Type[] { childType, typeof(bool) }).Invoke(value, new object[] { data, false });
 								}
 							}
@@ -193,7 +193,7 @@ namespace Garmerio.Core.Services
 										data.Version = Guid.Parse(reader["ChildVersion"]);
 										data.ParentProperty = property.Name;
 										data.SortOrder = reader.GetValue<int>("SortOrder");
-										data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.ParentToChild : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.ParentToPropertyItem : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.ParentToPointer : RelationshipType.ParentToChild;
+										data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Entity : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.Pointer : RelationshipType.Entity;
 										property.PropertyType.GetProperty("Entity", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, data);
 										break;
 									}
@@ -276,7 +276,7 @@ namespace Garmerio.Core.Services
 			}
 			return inUse;
 		}
-		public async Task<T> GetEntity<T>(Guid id, ICRUDService service, Guid? version = null, int levels = 0, RelationshipType relationshipTypes = (RelationshipType.ParentToChild | RelationshipType.ParentToPropertyItem | RelationshipType.ParentToPointer), Type[] loadTypes = null, Dictionary<string, object> criteria = null, bool showDeleted = false) where T : DataEntity, new()
+		public async Task<T> GetEntity<T>(Guid id, ICRUDService service, Guid? version = null, int levels = 0, RelationshipType relationshipTypes = (RelationshipType.Entity | RelationshipType.Property | RelationshipType.Pointer), Type[] loadTypes = null, Dictionary<string, object> criteria = null, bool showDeleted = false) where T : DataEntity, new()
 		{
 			T entity = null;
 			string type = null;
@@ -332,7 +332,7 @@ namespace Garmerio.Core.Services
                             {selectQuery}
                             FROM [dbo].[{sqlType.TableName}] c 
                             INNER JOIN [dbo].[{settings.StatusTable}] s ON c.Id = s.EntityId AND c.[Version]={(version == null ? (service is IPublishedService ? "s.[PublishedVersion]" : "s.[LatestVersion]") : await GetSqlStringValue(version, true))} 
-                            LEFT JOIN [dbo].[{settings.RelationshipTable}] r ON r.[ChildId]=c.[Id] AND r.[ChildVersion]=c.[Version] AND r.[RelationshipType]={await GetSqlStringValue(RelationshipType.ParentToChild, true)}
+                            LEFT JOIN [dbo].[{settings.RelationshipTable}] r ON r.[ChildId]=c.[Id] AND r.[ChildVersion]=c.[Version] AND r.[RelationshipType]={await GetSqlStringValue(RelationshipType.Entity, true)}
                             {joinCriteria}
                             WHERE c.[Id]={await GetSqlStringValue(id, true)} {((showDeleted) ? "" : " AND s.[Deleted]=0")} {filterCriteria} {((criteria != null) ? string.Join("", (criteria.Select(async c => $" AND [{c.Key}] = {await GetSqlStringValue(c.Value, true)}")).Select(t => t.Result))
 													: string.Empty
@@ -371,7 +371,7 @@ namespace Garmerio.Core.Services
 					var query = new QueryParameter()
 					{
 						RelatedObject = link.RelatedObject,
-						RelatedOperator = RelatedOperator.AND,
+						RelatedOperator = RelatedOperator.ContainsAll,
 						Field = selectLink.Name,
 						RelatedField = link.RelatedField,
 						SelectFields = new Dictionary<string, string>()

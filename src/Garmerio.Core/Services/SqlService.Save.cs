@@ -21,7 +21,7 @@ namespace Garmerio.Core.Services {
             Guid? userId = null,
             Guid? parentId = null,
             string parentProperty = null,
-            RelationshipType parentRelationship = RelationshipType.Nested
+            RelationshipType parentRelationship = RelationshipType.Entity
         ) {
 
             SqlType sqlType = SqlTypes(SqlTypeMode.Data).Where(t => entity.GetType() == t.Type || entity.GetType().IsSubclassOf(t.Type)).FirstOrDefault();
@@ -171,7 +171,7 @@ namespace Garmerio.Core.Services {
                 SELECT r1.[ChildId], {await GetSqlStringValue(entity.Version)}, r1.[ParentId], r1.[ParentVersion], r1.[ParentProperty], r1.[RelationshipType], r1.[SortOrder]
                 FROM [dbo].[{settings.RelationshipTable}] r1
                 INNER JOIN [dbo].[{settings.StatusTable}] s ON r1.[ParentId] = s.[EntityId] AND r1.[ParentVersion] = s.[LatestVersion]
-                WHERE r1.[ChildId]={await GetSqlStringValue(entity.Id)} AND r1.[ChildVersion]={await GetSqlStringValue(existingVersion)} AND r1.[RelationshipType] != {await GetSqlStringValue(RelationshipType.Link)}
+                WHERE r1.[ChildId]={await GetSqlStringValue(entity.Id)} AND r1.[ChildVersion]={await GetSqlStringValue(existingVersion)} AND r1.[RelationshipType] != {await GetSqlStringValue(RelationshipType.Pointer)}
                 AND (
                     SELECT COUNT(*)
                     FROM [dbo].[{settings.RelationshipTable}] r2
@@ -189,7 +189,7 @@ namespace Garmerio.Core.Services {
 
             sql.Append($@"
                 DELETE FROM [dbo].[{settings.RelationshipTable}]
-                WHERE [ParentId]={await GetSqlStringValue(entity.Id)} AND [ParentVersion]={await GetSqlStringValue(entity.Version)} {(levels == 0 ? $"AND [RelationshipType]!={await GetSqlStringValue(RelationshipType.Nested)}" : string.Empty)};
+                WHERE [ParentId]={await GetSqlStringValue(entity.Id)} AND [ParentVersion]={await GetSqlStringValue(entity.Version)} {(levels == 0 ? $"AND [RelationshipType]!={await GetSqlStringValue(RelationshipType.Entity)}" : string.Empty)};
                 ");
 
             List<PropertyInfo> listContentProperties = await GetListContentProperties(entity.GetType());
@@ -205,8 +205,8 @@ namespace Garmerio.Core.Services {
                             child.ParentId = entity.Id;
                             child.ParentVersion = entity.Version;
                             child.ParentProperty = property.Name;
-                            child.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Nested : (property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : RelationshipType.Link);
-                            if (child.RelationshipType != RelationshipType.Link)
+                            child.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Entity : (property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : RelationshipType.Pointer);
+                            if (child.RelationshipType != RelationshipType.Pointer)
                                 childrenToSave.Add(child);
                             else if (child.Id != null && child.Version != null) {
                                 sql.Append($@"
@@ -239,8 +239,8 @@ namespace Garmerio.Core.Services {
                             child.ParentId = entity.Id;
                             child.ParentVersion = entity.Version;
                             child.ParentProperty = property.Name;
-                            child.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityItem<>) ? RelationshipType.Nested : (property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyItem<>) ? RelationshipType.Property : RelationshipType.Link);
-                            if (child.RelationshipType != RelationshipType.Link)
+                            child.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityItem<>) ? RelationshipType.Entity : (property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyItem<>) ? RelationshipType.Property : RelationshipType.Pointer);
+                            if (child.RelationshipType != RelationshipType.Pointer)
                                 childrenToSave.Add(child);
                             else if (child.Id != null && child.Version != null) {
                                 sql.Append($@"
@@ -267,7 +267,7 @@ namespace Garmerio.Core.Services {
                     INSERT INTO [dbo].[{settings.RelationshipTable}] ([ChildId], [ChildVersion], [ParentId], [ParentVersion], [ParentProperty], [RelationshipType], [SortOrder])
                     SELECT r1.[ChildId], r1.[ChildVersion], r1.[ParentId], {await GetSqlStringValue(entity.Version)}, r1.[ParentProperty], r1.[RelationshipType], r1.[SortOrder]
                     FROM [dbo].[{settings.RelationshipTable}] r1
-                    WHERE r1.[ParentId]={await GetSqlStringValue(entity.Id)} AND r1.[ParentVersion]={await GetSqlStringValue(existingVersion)} AND r1.[RelationshipType]={await GetSqlStringValue(RelationshipType.Nested)}
+                    WHERE r1.[ParentId]={await GetSqlStringValue(entity.Id)} AND r1.[ParentVersion]={await GetSqlStringValue(existingVersion)} AND r1.[RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)}
                     AND (
                         SELECT COUNT(*)
                         FROM [dbo].[{settings.RelationshipTable}] r2
@@ -320,7 +320,7 @@ namespace Garmerio.Core.Services {
             foreach (DataEntity child in childrenToSave) {
                 ICRUDService childService = GetServiceFromEntityType(child);
                 if (childService != null) {
-                    await (Task)childService.GetType().GetMethods().Where(m => m.Name == "Save" && m.GetParameters().Length == 6).FirstOrDefault().MakeGenericMethod(child.GetType()).Invoke(childService, new object[] { child, levels - 1, userId, null, null, RelationshipType.ValuePair });
+                    await (Task)childService.GetType().GetMethods().Where(m => m.Name == "Save" && m.GetParameters().Length == 6).FirstOrDefault().MakeGenericMethod(child.GetType()).Invoke(childService, new object[] { child, levels - 1, userId, null, null, RelationshipType.Property });
                 }
             }
         }
