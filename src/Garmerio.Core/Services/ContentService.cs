@@ -8,7 +8,7 @@ namespace Garmerio.Core.Services
     {
         private readonly ISqlService sql;
 
-        public ContentService(Halide.ICacheService CacheService, ISqlService sql) : base(CacheService, sql)
+        public ContentService(Halide.ICacheService cacheService, ISqlService sql) : base(cacheService, sql)
         {
             this.sql = sql;
         }

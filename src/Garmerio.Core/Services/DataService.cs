@@ -13,11 +13,11 @@ namespace Garmerio.Core.Services
         where T : DataEntity, new()
     {
         private readonly ISqlService sql;
-        private readonly ICacheService CacheService;
+        private readonly ICacheService cacheService;
 
-        public DataService(ICacheService CacheService, ISqlService sql)
+        public DataService(ICacheService cacheService, ISqlService sql)
         {
-            this.CacheService = CacheService;
+            this.cacheService = cacheService;
             this.sql = sql;
         }
 
@@ -29,7 +29,7 @@ namespace Garmerio.Core.Services
         public void ClearSettingCache(Type type)
         {
             string key = "_setting-" + type.Name;
-            CacheService.Delete(key);
+            cacheService.Delete(key);
         }
 
         public async Task<bool> EmailInUse(string email, Type type)

@@ -5,7 +5,7 @@ namespace Garmerio.Core.Services
 {
     public class EntityService : DataService<DataEntity>, IEntityService
     {
-        public EntityService(ICacheService CacheService, ISqlService sql) : base(CacheService, sql)
+        public EntityService(ICacheService cacheService, ISqlService sql) : base(cacheService, sql)
         {
 
         }

@@ -26,7 +26,7 @@ namespace Garmerio.Core.Services
         private readonly ISqlService sql;
         private readonly ISettingsService settings;
 
-        public MediaService(ICacheService CacheService, ISqlService sql, ISettingsService settings) : base(CacheService, sql)
+        public MediaService(ICacheService cacheService, ISqlService sql, ISettingsService settings) : base(cacheService, sql)
         {
             this.sql = sql;
             this.settings = settings;

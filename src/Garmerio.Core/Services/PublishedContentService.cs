@@ -5,7 +5,7 @@ namespace Garmerio.Core.Services
 {
     public class PublishedContentService : ContentService, IPublishedContentService
     {
-        public PublishedContentService(ICacheService CacheService, ISqlService sql) : base(CacheService, sql)
+        public PublishedContentService(ICacheService cacheService, ISqlService sql) : base(cacheService, sql)
         {
         }
     }

@@ -5,7 +5,7 @@ namespace Garmerio.Core.Services
 {
     public class PublishedEntityService : EntityService, IPublishedEntityService
     {
-        public PublishedEntityService(ICacheService CacheService, ISqlService sql) : base(CacheService, sql)
+        public PublishedEntityService(ICacheService cacheService, ISqlService sql) : base(cacheService, sql)
         {
         }
     }

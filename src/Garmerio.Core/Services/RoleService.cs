@@ -10,7 +10,7 @@ namespace Garmerio.Core.Services
     {
         private ISqlService sql;
 
-        public RoleService(ICacheService CacheService, ISqlService sql) : base(CacheService, sql)
+        public RoleService(ICacheService cacheService, ISqlService sql) : base(cacheService, sql)
         {
             this.sql = sql;
         }

@@ -265,13 +265,13 @@ namespace Garmerio.Core.Services
         public async Task SortChildren(DataEntity parent, ICRUDService service)
         {
             // get latest version
-            var newParentVersion = await GetEntity<DataEntity>(parent.Id.Value, service, relationshipTypes: RelationshipType.All);
+            var latestParent = await GetEntity<DataEntity>(parent.Id.Value, service, relationshipTypes: RelationshipType.All);
 
             var updateParentService = GetServiceFromEntityType(parent);
             if (updateParentService != null)
             {
-                var saveParentMethod = updateParentService.GetType().GetMethods().Where(m => m.Name == "Save" && m.GetParameters().Length == 6).FirstOrDefault().MakeGenericMethod(newParentVersion.GetType());
-                await (Task)saveParentMethod.Invoke(updateParentService, new object[] { newParentVersion, 0, null, null, null, RelationshipType.All });
+                var saveParentMethod = updateParentService.GetType().GetMethods().Where(m => m.Name == "Save" && m.GetParameters().Length == 6).FirstOrDefault().MakeGenericMethod(latestParent.GetType());
+                await (Task)saveParentMethod.Invoke(updateParentService, new object[] { latestParent, 0, null, null, null, RelationshipType.All });
             }
 
             var sql = new StringBuilder("DECLARE @count int;");
@@ -291,16 +291,16 @@ namespace Garmerio.Core.Services
 
                         sql.Append($@"
                             SELECT @count=COUNT(*) FROM [dbo].[{settings.RelationshipTable}] 
-                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(newParentVersion.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(newParentVersion.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)};
+                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(latestParent.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(latestParent.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)};
                             IF (@count = 0)
                                 INSERT INTO [dbo].[{settings.RelationshipTable}]
                                 ([ChildId], [ChildVersion], [ParentId], [ParentVersion], [ParentProperty], [RelationshipType], [SortOrder])
                                 VALUES
-                                ({await GetSqlStringValue(child.Id.Value)}, {await GetSqlStringValue(child.Version.Value)}, {await GetSqlStringValue(newParentVersion.Id.Value)}, {await GetSqlStringValue(newParentVersion.Version.Value)}, {await GetSqlStringValue(property.Name)}, {await GetSqlStringValue(RelationshipType.Entity)}, {await GetSqlStringValue(child.SortOrder)});
+                                ({await GetSqlStringValue(child.Id.Value)}, {await GetSqlStringValue(child.Version.Value)}, {await GetSqlStringValue(latestParent.Id.Value)}, {await GetSqlStringValue(latestParent.Version.Value)}, {await GetSqlStringValue(property.Name)}, {await GetSqlStringValue(RelationshipType.Entity)}, {await GetSqlStringValue(child.SortOrder)});
                             ELSE
                                 UPDATE [dbo].[{settings.RelationshipTable}]
                                 SET [SortOrder]={await GetSqlStringValue(child.SortOrder)}
-                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(newParentVersion.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(newParentVersion.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)};
+                                WHERE [ChildId]={await GetSqlStringValue(child.Id.Value)} AND [ChildVersion]={await GetSqlStringValue(child.Version.Value)} AND [ParentId]={await GetSqlStringValue(latestParent.Id.Value)} AND [ParentVersion]={await GetSqlStringValue(latestParent.Version.Value)} AND [ParentProperty]={await GetSqlStringValue(property.Name)} AND [RelationshipType]={await GetSqlStringValue(RelationshipType.Entity)};
                             ");
                     }
                 }

@@ -37,21 +37,21 @@ namespace Garmerio.Core.Services
             if (sqlType == null)
                 return listResult;
             
-            var searchQ = string.Empty;
+            var searchFilter = string.Empty;
             var sort = string.Empty;
             
             if (Halide.Strings.HasValue(searchQuery) && searchFields != null) {
                 var searchParams = BuildSearchQuery(typeof(T), searchQuery, searchFields);
-                searchQ = searchParams.Item1;
+                searchFilter = searchParams.Item1;
                 sort = searchParams.Item2;
             } 
             
             //We need to query twice: First to get the total results
             for (int mode = 0; mode < 2; mode++) {
                 //Create the select settings
-                var select = string.Empty;
-                var from = string.Empty;
-                var where = string.Empty;    
+                var joinCriteria = string.Empty;
+                var filterCriteria = string.Empty;
+                var selectQuery = string.Empty;
                 
                 if (mode == 1) {
                     if (criteria != null)
@@ -62,9 +62,9 @@ namespace Garmerio.Core.Services
                 
                 if (criteria != null && criteria.Count > 0) {
                     var query = await BuildQuery("c", "s", "c", criteria, service, 0, false, mode == 0, showDeleted);
-                    select = query.Item1;
-                    from = query.Item2;
-                    where = query.Item3;
+                    joinCriteria = query.Item1;
+                    filterCriteria = query.Item2;
+                    selectQuery = query.Item3;
                 }
 
                 if (mode == 1 && listSettings != null) {
@@ -116,7 +116,7 @@ namespace Garmerio.Core.Services
                     (service is IPublishedService ? "s.[PublishedVersion]" : "s.[LatestVersion]"),//3
                     settings.ActivityLogTable, //4
                     await GetSqlStringValue(ActivityType.Published, true), //5
-                    from, //6
+                    filterCriteria, //6
                     (showDeleted ? "" : " AND s.[Deleted] = 0"), //7
                     string.Empty, //8
                     (typeof(T) == sqlType.Type || parentPropertyType != null ? string.Empty : $" AND et.[EntityClass]='{typeof(T).Name}'"), //9
@@ -124,12 +124,12 @@ namespace Garmerio.Core.Services
                     mode == 1 && listSettings != null ? $"OFFSET {(listSettings.Skip + listSettings.Start)} ROWS" : string.Empty, //11
                     mode == 1 && listSettings != null ? $"FETCH NEXT {(listSettings.Take != null && listSettings.Take.Value - listSettings.Start < listSettings.PageSize ? listSettings.Take.Value - listSettings.Start : listSettings.PageSize)} ROWS ONLY" : string.Empty, //12
                     (parentId != null ? $"INNER JOIN [dbo].[{ settings.RelationshipTable }] r ON c.[Id]=r.[ChildId] AND c.[Version] = r.[ChildVersion] AND r.[ParentId]={await GetSqlStringValue(parentId.Value, true)}{((!(service is IPublishedService) && parentVersion != null) ? $" AND r.[ParentVersion]={await GetSqlStringValue(parentVersion.Value, true)}" : string.Empty)}{(Halide.Strings.HasValue(parentProperty) ? $" AND LOWER(r.[ParentProperty])={await GetSqlStringValue(parentProperty.ToLower(), true)}" : string.Empty)}" : string.Empty), //13
-                    (Halide.Strings.HasValue(searchQ) ? $" AND {searchQ}" : string.Empty), //14
+                    (Halide.Strings.HasValue(searchFilter) ? $" AND {searchFilter}" : string.Empty), //14
                     (Halide.Strings.HasValue(sort) ? $",{sort} [Score]" : string.Empty), //15
                     (parentId != null ? "r.[ParentId], r.[ParentVersion], r.[ParentProperty], r.[SortOrder]," : string.Empty), //16
-                    select, //17
+                    joinCriteria, //17
                     (parentId != null ? $" AND (SELECT COUNT(*) FROM [dbo].[{ settings.RelationshipTable }] r2 INNER JOIN [dbo].[{ settings.StatusTable }] s2 ON s2.[EntityId]=r2.[ChildId] AND s2.[Deleted]=0 AND r2.[ChildVersion]=s2.[{ (service is IPublishedService ? "PublishedVersion" : "LatestVersion") }] WHERE r2.[ChildId]=r.[ChildId] AND r2.[ParentId]=r.[ParentId]{((!(service is IPublishedService) && parentVersion != null) ? $" AND r2.[ParentVersion]={await GetSqlStringValue(parentVersion.Value, true)}" : string.Empty)}{(Halide.Strings.HasValue(parentProperty) ? $" AND LOWER(r2.[ParentProperty])={await GetSqlStringValue(parentProperty.ToLower(), true)}" : string.Empty)} AND r2.[DateCreated]>r.[DateCreated]) = 0" : string.Empty), //18
-                    where //19
+                    selectQuery //19
                 ); 
 
                 using (var reader = new DataReader(sql, settings.ConnectionString))
@@ -153,7 +153,7 @@ namespace Garmerio.Core.Services
                                 
                                 await PopulateChildren(entity, 0, 0, service: service, showDeleted: showDeleted, restrictProperties: restrictProperties, listMode: (listSettings == null || listSettings.UseListMode));
                                 
-                                if (Halide.Strings.HasValue(searchQ)) {
+                                if (Halide.Strings.HasValue(searchFilter)) {
                                     ((EntityList<SearchResult>)listResult.SearchResults).Add(new SearchResult() {
                                         Entity = entity,
                                         Score = reader.GetValue<int>("Score")

@@ -72,10 +72,10 @@ namespace Garmerio.Core.Services
 				var media = (Media)(object)entity;
 				if (string.IsNullOrEmpty(settings.MediaUrlTemplate))
 				{
-					var fill = media.Id.Value.ToString().Replace("-", string.Empty);
-					var reversed = media.Id.Value.ToString().Replace("-", string.Empty);
+					var folder = media.Id.Value.ToString().Replace("-", string.Empty);
+					var file = media.Id.Value.ToString().Replace("-", string.Empty);
 					var fileType = Path.GetExtension(media.Filename);
-					media.Url = $"/{settings.MediaDirectory}/{fill}/{reversed}{fileType}";
+					media.Url = $"/{settings.MediaDirectory}/{folder}/{file}{fileType}";
 				}
 				else
 				{
@@ -304,13 +304,13 @@ namespace Garmerio.Core.Services
 						string joinCriteria = string.Empty;
 						string filterCriteria = string.Empty;
 						string selectQuery = string.Empty;
-						var in_query = GetSelectCriteria(entityType);
-						if (in_query != null && in_query.Count > 0)
+						var selectCriteria = GetSelectCriteria(entityType);
+						if (selectCriteria != null && selectCriteria.Count > 0)
 						{
-							var in_join = await BuildQuery("c", "s", "c", in_query, service, 0, false, false, false);
-							joinCriteria = in_join.Item1;
-							filterCriteria = in_join.Item2;
-							selectQuery = in_join.Item3;
+							var query = await BuildQuery("c", "s", "c", selectCriteria, service, 0, false, false, false);
+							joinCriteria = query.Item1;
+							filterCriteria = query.Item2;
+							selectQuery = query.Item3;
 						}
 						var sqlType = SqlTypes(SqlTypeMode.Data).FirstOrDefault(t => entityType == t.Type || entityType.IsSubclassOf(t.Type));
 						if (sqlType != null)

@@ -297,7 +297,7 @@ namespace Garmerio.Core.Services {
             sql.Append("COMMIT TRANSACTION;");
 
             // wait until another request has finished saving
-            await Saving.WaitAsync();
+            await saving.WaitAsync();
 
             using (DataReader reader = new DataReader(sql.ToString(), settings.ConnectionString, parameters))
             {
@@ -309,7 +309,7 @@ namespace Garmerio.Core.Services {
                 } catch(Exception e) {
                     sqlException = e;
                 } finally {
-                    Saving.Release();
+                    saving.Release();
                 }
                 if (sqlException != null)
                     throw sqlException;
@@ -328,15 +328,15 @@ namespace Garmerio.Core.Services {
         private ICRUDService GetServiceFromEntityType(DataEntity entity) {
             Type entityType = entity.GetType();
             if (entityType.IsSubclassOf(typeof(Content)))
-                return new ContentService(CacheService, this);
+                return new ContentService(cacheService, this);
             if (entityType.IsSubclassOf(typeof(Media)))
-                return new MediaService(CacheService, this, settings);
+                return new MediaService(cacheService, this, settings);
             if (entityType.IsSubclassOf(typeof(User)))
-                return new UserService(CacheService, this);
+                return new UserService(cacheService, this);
             if (entityType.IsSubclassOf(typeof(Role)))
-                return new RoleService(CacheService, this);
+                return new RoleService(cacheService, this);
             else
-                return new EntityService(CacheService, this);
+                return new EntityService(cacheService, this);
         }
     }
 }

@@ -16,19 +16,19 @@ namespace Garmerio.Core.Services
     public partial class SqlService : ISqlService
     {
         private readonly ISettingsService settings;
-        private readonly ICacheService CacheService;
+        private readonly ICacheService cacheService;
         private readonly ConcurrentDictionary<Type, List<SqlProperty>> sqlProperties = new ConcurrentDictionary<Type, List<SqlProperty>>();
 
         // published entity id => its URL, for the /route/<type>/<id> links in published text
         public Dictionary<Guid, string> UrlMap { get; set; } = new Dictionary<Guid, string>();
 
         // a save is running
-        private readonly SemaphoreSlim Saving = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim saving = new SemaphoreSlim(1, 1);
 
-        public SqlService(ISettingsService settings, ICacheService CacheService)
+        public SqlService(ISettingsService settings, ICacheService cacheService)
         {
             this.settings = settings;
-            this.CacheService = CacheService;
+            this.cacheService = cacheService;
             SetSystemTypes(Type.EmptyTypes);
         }
 
@@ -259,12 +259,12 @@ namespace Garmerio.Core.Services
         public async Task<T> GetSetting<T>() where T : DataEntity, new()
         {
             string key = "_setting-" + typeof(T).Name;
-            T setting = CacheService.Get<T>(key);
+            T setting = cacheService.Get<T>(key);
             if (setting == null)
             {
-                setting = (await GetAllEntities<T>(new EntityService(CacheService, this))).Content.FirstOrDefault();
+                setting = (await GetAllEntities<T>(new EntityService(cacheService, this))).Content.FirstOrDefault();
                 if (setting != null)
-                    CacheService.Set(key, setting);
+                    cacheService.Set(key, setting);
             }
             return setting;
         }

@@ -17,11 +17,11 @@ namespace Garmerio.Core.Services
         public async Task<EntityList<UniqueValue<T>>> GetUniqueValues<T>(ICRUDService service, Type type, string field, string? search = null)
         {
             EntityList<UniqueValue<T>> values = new EntityList<UniqueValue<T>>();
-            Type propPropertyType = type.GetProperty(field).PropertyType;
+            Type propertyType = type.GetProperty(field).PropertyType;
             var sqlType = SqlTypes(SqlTypeMode.Data).FirstOrDefault(t => type == t.Type || type.IsSubclassOf(t.Type));
             if (sqlType != null)
             {
-                var additionalCriteria = propPropertyType == typeof(string) || (propPropertyType.IsArray && propPropertyType.GetElementType() == typeof(string))
+                var additionalCriteria = propertyType == typeof(string) || (propertyType.IsArray && propertyType.GetElementType() == typeof(string))
                     ? " AND c.[" + field + "] != ''" 
                     : string.Empty;
                 var searchCriteria = Strings.HasValue(search) 
@@ -40,10 +40,10 @@ namespace Garmerio.Core.Services
                     await reader.ExecuteAsync();
                     while (reader.Read())
                     {
-                        var dType = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == reader.GetValue<string>("EntityClass"));
-                        if (dType != null && (dType == type || dType.IsSubclassOf(type)))
+                        var entityType = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == reader.GetValue<string>("EntityClass"));
+                        if (entityType != null && (entityType == type || entityType.IsSubclassOf(type)))
                         {
-                            var value = await GetTypeValue(reader.GetValue<T>(field), propPropertyType);
+                            var value = await GetTypeValue(reader.GetValue<T>(field), propertyType);
                             if (value != null)
                             {
                                 if (value.GetType().IsArray)

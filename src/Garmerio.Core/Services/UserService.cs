@@ -10,7 +10,7 @@ namespace Garmerio.Core.Services
     {
         private ISqlService sql;
         
-        public UserService(ICacheService CacheService, ISqlService sql) : base(CacheService, sql) { this.sql = sql; }
+        public UserService(ICacheService cacheService, ISqlService sql) : base(cacheService, sql) { this.sql = sql; }
         
         public async Task<AuthResult<T>> Authenticate<T>(string username, string password, bool external = false) where T : User, new() => await sql.Authenticate<T>(this, username, password, null, external);
         
