@@ -237,7 +237,7 @@ namespace Garmerio.Core.Services
                             // Determine dimensions
                             entity.Width = image.Width;
                             entity.Height = image.Height;
-                            entity.AspectRatio = (double)image.Width / (double)image.Height;
+                            entity.AspectRatio = (double)image.Width / image.Height;
                         }
                     }
                 }
@@ -412,10 +412,9 @@ namespace Garmerio.Core.Services
                 return null;
             }
 
-            string originalFile = file;
-            string path = Path.GetExtension(file);
+            string extension = Path.GetExtension(file);
 
-            string alteredFile = originalFile.Replace(path, "_" + (size == null ? "s-default" : (size == 0 ? "original" : "s" + size)) + ((size == null || size != 0) ? "_" + (quality == null ? "q-default" : "q" + quality) : "") + Path.GetExtension(file));
+            string alteredFile = file.Replace(extension, "_" + (size == null ? "s-default" : (size == 0 ? "original" : "s" + size)) + ((size == null || size != 0) ? "_" + (quality == null ? "q-default" : "q" + quality) : "") + extension);
 
             // check to see if result is already on server
             if (File.Exists(alteredFile))

@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Hosting;
 using Halide;
 using System.Linq;
-using Secrets = Halide.Secrets;
 
 namespace Garmerio.Core.Services
 {

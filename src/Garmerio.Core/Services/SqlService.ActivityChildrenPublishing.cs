@@ -12,7 +12,7 @@ namespace Garmerio.Core.Services {
     public partial class SqlService : ISqlService {
 
         // ---------------------------------------------------------------------
-        public async Task<ActivityResult> GetActivity(List<int> types, Type? entityType = null, DateTime? dateFrom = null, DateTime? dateTo = null, ActivityInterval interval = ActivityInterval.None, Guid? userId = null) {
+        public async Task<ActivityResult> GetActivity(List<int> types, Type entityType = null, DateTime? dateFrom = null, DateTime? dateTo = null, ActivityInterval interval = ActivityInterval.None, Guid? userId = null) {
 
             var result = new ActivityResult() {
                 Counts = new Dictionary<DateTime, int>()
@@ -36,12 +36,10 @@ namespace Garmerio.Core.Services {
                 ? "IN (" + String.Join(',', types.Select(t => t.ToString()).ToArray()) + ")"
                 : "= " + types.First();
             string dateFromCriteria = dateFrom != null
-                ? "AND a.[ActivityDate] >= " + await GetSqlStringValue
-                    (((DateTime)dateFrom).ToUniversalTime(), quotes: true)
+                ? "AND a.[ActivityDate] >= " + await GetSqlStringValue(dateFrom.Value.ToUniversalTime(), quotes: true)
                 : String.Empty;
             string dateToCriteria = dateTo != null
-                ? "AND a.[ActivityDate] <= " + await GetSqlStringValue
-                    (((DateTime)dateTo).ToUniversalTime(), quotes: true)
+                ? "AND a.[ActivityDate] <= " + await GetSqlStringValue(dateTo.Value.ToUniversalTime(), quotes: true)
                 : String.Empty;
             string userCriteria = userId != null
                 ? "AND a.[UserId] = " + await GetSqlStringValue(userId, quotes: true)
@@ -260,8 +258,7 @@ namespace Garmerio.Core.Services {
                                 await typeReader.ExecuteAsync();
                                 while (typeReader.Read()) {
                                     if (loadTypes == null || loadTypes.Any(t => childType == t || childType.IsSubclassOf(t))) {
-                                        var child = await PopulateEntityFromReader<T>
-                                            (childType, typeReader, service, fillEntities);
+                                        var child = await PopulateEntityFromReader<T>(childType, typeReader, service, fillEntities);
                                         if(levels > 0) {
                                             await PopulateChildren(child, levels, levels, service, loadTypes: loadTypes, showDeleted: showDeleted);
                                         }

@@ -19,14 +19,11 @@ namespace Garmerio.Core.Services
             if (level > maxLevels) return;
 
             // find children
-            var RelationshipTable = settings.RelationshipTable;
-            var StatusTable = settings.StatusTable;
-            var entityIdVar = await GetSqlStringValue(id);
             var sqlString = $@"
                 SELECT r.[ChildId], r.[RelationshipType], r.[ParentVersion]
-                FROM [dbo].[{RelationshipTable}] r
-                INNER JOIN [dbo].[{StatusTable}] s ON r.[ParentId] = s.[EntityId] AND r.[ParentVersion] = s.[LatestVersion]
-                WHERE s.[EntityId] = {entityIdVar} AND r.[RelationshipType] != {await GetSqlStringValue(RelationshipType.Pointer)} {(onlyAlreadyPublished ? "AND s.[PublishedVersion] IS NOT NULL" : string.Empty)}
+                FROM [dbo].[{settings.RelationshipTable}] r
+                INNER JOIN [dbo].[{settings.StatusTable}] s ON r.[ParentId] = s.[EntityId] AND r.[ParentVersion] = s.[LatestVersion]
+                WHERE s.[EntityId] = {await GetSqlStringValue(id)} AND r.[RelationshipType] != {await GetSqlStringValue(RelationshipType.Pointer)} {(onlyAlreadyPublished ? "AND s.[PublishedVersion] IS NOT NULL" : string.Empty)}
                 ";
 
             using (var reader = new DataReader(sqlString, settings.ConnectionString))
@@ -215,14 +212,11 @@ namespace Garmerio.Core.Services
             if (level > 99) return;
 
             // find children
-            var RelationshipTable = settings.RelationshipTable;
-            var StatusTable = settings.StatusTable;
-            var entityIdVar = await GetSqlStringValue(id);
             var sqlString = $@"
                 SELECT r.[ChildId]
-                FROM [dbo].[{RelationshipTable}] r
-                INNER JOIN [dbo].[{StatusTable}] s ON r.[ParentId] = s.[EntityId] AND r.[ParentVersion] = s.[LatestVersion]
-                WHERE s.[EntityId] = {entityIdVar} AND r.[RelationshipType] = {await GetSqlStringValue(RelationshipType.Property)}
+                FROM [dbo].[{settings.RelationshipTable}] r
+                INNER JOIN [dbo].[{settings.StatusTable}] s ON r.[ParentId] = s.[EntityId] AND r.[ParentVersion] = s.[LatestVersion]
+                WHERE s.[EntityId] = {await GetSqlStringValue(id)} AND r.[RelationshipType] = {await GetSqlStringValue(RelationshipType.Property)}
                 ";
 
             var properties = new List<Guid>();

@@ -232,27 +232,15 @@ namespace Garmerio.Core.Services
                         }
                     }
                 }
-                object table = sqlType.TableName,
-                    statusTable = settings.StatusTable,
-                    lookupTable = settings.EntityLookupTable,
-                    version = (service is IPublishedService) ? "s.[PublishedVersion]" : "s.[LatestVersion]",
-                    activityTable = settings.ActivityLogTable,
-                    publishActivity = await GetSqlStringValue(ActivityType.Published, true),
-                    expandedQuery = fieldQuery.ToString();
+                string version = (service is IPublishedService) ? "s.[PublishedVersion]" : "s.[LatestVersion]";
                 string sqlJoin;
                 if (parentId != null)
                 {
-                    object relationshipTable = settings.RelationshipTable,
-                        currentstatusTable = settings.StatusTable;
-
-                    object currentVersion = (service is IPublishedService) ? "s.[PublishedVersion]" : "s.[LatestVersion]";
-
-                    object cparentId = await GetSqlStringValue(parentId, true),
-                        parentProp = parentProperty.HasValue() ? "AND LOWER(r.[ParentProperty]) = " + await GetSqlStringValue(parentProperty.ToLower(), true) : string.Empty;
+                    string parentProp = parentProperty.HasValue() ? "AND LOWER(r.[ParentProperty]) = " + await GetSqlStringValue(parentProperty.ToLower(), true) : string.Empty;
                     sqlJoin =
                         $@"
-                            INNER JOIN [dbo].[{relationshipTable}] r ON s.[EntityId] = r.[ChildId] AND r.[ChildVersion] = {currentVersion} AND r.[ParentId] = {cparentId} {parentProp}
-                            INNER JOIN [dbo].[{currentstatusTable}] s2 ON s2.[EntityId] = r.[ParentId] AND r.[ParentVersion] = {(service is IPublishedService ? "s2.[PublishedVersion]" : "s2.[LatestVersion]")}
+                            INNER JOIN [dbo].[{settings.RelationshipTable}] r ON s.[EntityId] = r.[ChildId] AND r.[ChildVersion] = {version} AND r.[ParentId] = {await GetSqlStringValue(parentId, true)} {parentProp}
+                            INNER JOIN [dbo].[{settings.StatusTable}] s2 ON s2.[EntityId] = r.[ParentId] AND r.[ParentVersion] = {(service is IPublishedService ? "s2.[PublishedVersion]" : "s2.[LatestVersion]")}
                             ";
                 }
                 else
@@ -271,14 +259,14 @@ namespace Garmerio.Core.Services
                                 ELSE CAST(0 as bit)
                             END
                         )
-                        FROM [dbo].[{activityTable}] a
-                        WHERE a.[EntityId]=c.[Id] AND a.[EntityVersion]=c.[Version] AND a.[ActivityType]={publishActivity}
+                        FROM [dbo].[{settings.ActivityLogTable}] a
+                        WHERE a.[EntityId]=c.[Id] AND a.[EntityVersion]=c.[Version] AND a.[ActivityType]={await GetSqlStringValue(ActivityType.Published, true)}
                     ) [VersionEverPublished]
-                    FROM [dbo].[{table}] c 
-                    INNER JOIN [dbo].[{statusTable}] s ON c.Id = s.EntityId AND c.[Version]={version} 
-                    INNER JOIN [dbo].[{lookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
+                    FROM [dbo].[{sqlType.TableName}] c 
+                    INNER JOIN [dbo].[{settings.StatusTable}] s ON c.Id = s.EntityId AND c.[Version]={version} 
+                    INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                     {sqlJoin}
-                    WHERE s.[Deleted] = 0 {(typeof(T) == sqlType.Type ? string.Empty : $"AND et.[EntityClass]='{typeof(T).Name}'")} AND (0=1{expandedQuery});
+                    WHERE s.[Deleted] = 0 {(typeof(T) == sqlType.Type ? string.Empty : $"AND et.[EntityClass]='{typeof(T).Name}'")} AND (0=1{fieldQuery});
                     ";
                 using (DataReader reader = new DataReader(sql, settings.ConnectionString))
                 {
@@ -319,14 +307,12 @@ namespace Garmerio.Core.Services
         {
             string table = null;
 
-            object statusTable = settings.StatusTable,
-                    lookupTable = settings.EntityLookupTable;
-            object currentId = await GetSqlStringValue(id, true);
+            string currentId = await GetSqlStringValue(id, true);
             string sql =
                 $@"
                 SELECT et.[EntityTypeName]
-                FROM [dbo].[{statusTable}] s 
-                INNER JOIN [dbo].[{lookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
+                FROM [dbo].[{settings.StatusTable}] s 
+                INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                 WHERE s.[EntityId]={currentId}
                 ";
             using (DataReader reader = new DataReader(sql, settings.ConnectionString))
@@ -339,9 +325,8 @@ namespace Garmerio.Core.Services
             }
             if (!string.IsNullOrEmpty(table))
             {
-                object currentField = field?.Replace("]", "]]");
-                currentId = await GetSqlStringValue(id, true);
-                object currentValue = await GetSqlStringValue(value, true);
+                string currentField = field?.Replace("]", "]]");
+                string currentValue = await GetSqlStringValue(value, true);
                 sql =
                     $@"
                     UPDATE c
@@ -365,14 +350,12 @@ namespace Garmerio.Core.Services
         {
             string table = null;
 
-            object statusTable = settings.StatusTable,
-                    lookupTable = settings.EntityLookupTable;
-            object currentId = await GetSqlStringValue(id, true);
+            string currentId = await GetSqlStringValue(id, true);
             string sql =
                 $@"
                 SELECT et.[EntityTypeName]
-                FROM [dbo].[{statusTable}] s 
-                INNER JOIN [dbo].[{lookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
+                FROM [dbo].[{settings.StatusTable}] s 
+                INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                 WHERE s.[EntityId]={currentId}
                 ";
             using (DataReader reader = new DataReader(sql, settings.ConnectionString))
@@ -385,8 +368,7 @@ namespace Garmerio.Core.Services
             }
             if (!string.IsNullOrEmpty(table))
             {
-                object currentField = field?.Replace("]", "]]");
-                currentId = await GetSqlStringValue(id, true);
+                string currentField = field?.Replace("]", "]]");
                 sql =
                     $@"
                     UPDATE c

@@ -81,7 +81,7 @@ namespace Garmerio.Core.Services
                                 // Passed values are an array of values
                                 var containOperator = parameter.Operator == QueryOperator.ContainsAny || parameter.Operator == QueryOperator.ContainsAll;
 
-                                var sqlValue = (string)null;
+                                string sqlValue = null;
                                 if (parameter.Value != null)
                                     if (containOperator && parameter.Value.GetType().IsArray)
                                     {

@@ -90,44 +90,94 @@ namespace Garmerio.Core.Services
 		}
 		private async Task InitializeEntityObjects(DataEntity entity, ICRUDService service, bool fillEntities = true)
 		{
-			try
+			var properties = await GetListContentProperties(entity.GetType());
+			foreach (var property in properties)
 			{
-				var properties = await GetListContentProperties(entity.GetType());
-				foreach (var pr in properties)
+				var childType = property.PropertyType.GetGenericArguments()[0];
+
+				var value = property.GetValue(entity);
+				if (value == null)
 				{
-					var property = pr;
+					Delegate action = Delegate.CreateDelegate(typeof(Func<,,,,,>).MakeGenericType(typeof(Guid), typeof(Guid), typeof(string), typeof(Int32), typeof(bool), typeof(Task<>).MakeGenericType(typeof(EntityList<>).MakeGenericType(childType))), service, service.GetType().GetMethod("GetChildren").MakeGenericMethod(childType));
 
-					var childType = property.PropertyType.GetGenericArguments()[0];
-
-					var value = property.GetValue(entity);
-					if (value == null)
-					{
-						Delegate action = Delegate.CreateDelegate(typeof(Func<,,,,,>).MakeGenericType(typeof(Guid), typeof(Guid), typeof(string), typeof(Int32), typeof(bool), typeof(Task<>).MakeGenericType(typeof(EntityList<>).MakeGenericType(childType))), service, service.GetType().GetMethod("GetChildren").MakeGenericMethod(childType));
-
-						value = Activator.CreateInstance(property.PropertyType, new object[] { action, entity.Id, entity.Version, property.Name });
-						property.SetValue(entity, value);
-					}
-					else
-					{
-						property.PropertyType.GetProperty("ParentId", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Id);
-						property.PropertyType.GetProperty("ParentVersion", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Version);
-						property.PropertyType.GetProperty("ParentProperty", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, property.Name);
-					}
-					if (fillEntities && entity.Id.HasValue && entity.Version.HasValue)
-					{
-						var sql = $@"
+					value = Activator.CreateInstance(property.PropertyType, new object[] { action, entity.Id, entity.Version, property.Name });
+					property.SetValue(entity, value);
+				}
+				else
+				{
+					property.PropertyType.GetProperty("ParentId", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Id);
+					property.PropertyType.GetProperty("ParentVersion", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Version);
+					property.PropertyType.GetProperty("ParentProperty", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, property.Name);
+				}
+				if (fillEntities && entity.Id.HasValue && entity.Version.HasValue)
+				{
+					var sql = $@"
                             SELECT et.EntityClass, r.[ChildId], r.[ChildVersion], r.[SortOrder]
                             FROM [dbo].[{settings.RelationshipTable}] r
                             INNER JOIN [dbo].[{settings.StatusTable}] s ON r.[ChildId] = s.[EntityId] AND r.[ChildVersion]=s.{(service is IPublishedService ? "[PublishedVersion]" : "[LatestVersion]")}
                             INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
                             WHERE s.[Deleted] = 0 AND r.[ParentId]={await GetSqlStringValue(entity.Id.Value, true)} AND r.[ParentVersion]={await GetSqlStringValue(entity.Version.Value, true)} AND r.[ParentProperty]={await GetSqlStringValue(property.Name, true)}
                             ";
+					using var reader = new DataReader(sql, settings.ConnectionString, null);
+					await reader.ExecuteAsync();
+					while (reader.Read())
+					{
+						var type = reader["EntityClass"];
+						var entityType = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == type);
+						if (entityType != null)
+						{
+							if (entityType == childType || entityType.IsSubclassOf(childType))
+							{
+								var data = (DataEntity)Activator.CreateInstance(entityType);
+								data.Id = Guid.Parse(reader["ChildId"]);
+								data.Version = Guid.Parse(reader["ChildVersion"]);
+								data.ParentProperty = property.Name;
+								data.SortOrder = reader.GetValue<int>("SortOrder");
+								data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Entity : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.Pointer : RelationshipType.Entity;
+								property.PropertyType.GetMethod("Add", new Type[] { childType, typeof(bool) }).Invoke(value, new object[] { data, false });
+							}
+						}
+					}
+				}
+			}
+			properties = await GetSingleContentProperties(entity.GetType());
+			foreach (var property in properties)
+			{
+				var childType = property.PropertyType.GetGenericArguments()[0];
+
+				var value = property.GetValue(entity);
+				if (value == null)
+				{
+					Delegate action = Delegate.CreateDelegate(typeof(Func<,,,,,>).MakeGenericType(typeof(Guid), typeof(Guid), typeof(string), typeof(Int32), typeof(bool), typeof(Task<>).MakeGenericType(typeof(EntityList<>).MakeGenericType(childType))), service, service.GetType().GetMethod("GetChildren").MakeGenericMethod(childType));
+
+					value = Activator.CreateInstance(property.PropertyType, new object[] { action, entity.Id, entity.Version, property.Name });
+					property.SetValue(entity, value);
+				}
+				else
+				{
+					property.PropertyType.GetProperty("ParentId", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Id);
+					property.PropertyType.GetProperty("ParentVersion", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Version);
+					property.PropertyType.GetProperty("ParentProperty", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, property.Name);
+				}
+				if (fillEntities && entity.Id.HasValue && entity.Version.HasValue)
+				{
+					var type = SqlTypes(SqlTypeMode.Data).FirstOrDefault(t => childType == t.Type || childType.IsSubclassOf(t.Type));
+					if (type != null)
+					{
+						var sql = $@"
+                                SELECT et.[EntityClass], r.[ChildId], r.[ChildVersion], r.[SortOrder]
+                                FROM [dbo].[{settings.RelationshipTable}] r
+                                INNER JOIN [dbo].[{settings.StatusTable}] s ON r.[ChildId] = s.[EntityId] AND r.[ChildVersion]=s.{(service is IPublishedService ? "[PublishedVersion]" : "[LatestVersion]")}
+                                INNER JOIN [dbo].[{type.TableName}] c ON s.[EntityId] = c.[Id] AND c.[Version]=s.{(service is IPublishedService ? "[PublishedVersion]" : "[LatestVersion]")}
+                                INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
+                                WHERE s.[Deleted] = 0 AND r.[ParentId]={await GetSqlStringValue(entity.Id.Value, true)} AND r.[ParentVersion]={await GetSqlStringValue(entity.Version.Value, true)} AND r.[ParentProperty]={await GetSqlStringValue(property.Name, true)}
+                                ";
 						using var reader = new DataReader(sql, settings.ConnectionString, null);
 						await reader.ExecuteAsync();
 						while (reader.Read())
 						{
-							var type = reader["EntityClass"];
-							var entityType = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == type);
+							var typeName = reader["EntityClass"];
+							var entityType = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == typeName);
 							if (entityType != null)
 							{
 								if (entityType == childType || entityType.IsSubclassOf(childType))
@@ -138,74 +188,13 @@ namespace Garmerio.Core.Services
 									data.ParentProperty = property.Name;
 									data.SortOrder = reader.GetValue<int>("SortOrder");
 									data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Entity : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.Pointer : RelationshipType.Entity;
-									property.PropertyType.GetMethod("Add", new Type[] { childType, typeof(bool) }).Invoke(value, new object[] { data, false });
+									property.PropertyType.GetProperty("Entity", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, data);
+									break;
 								}
 							}
 						}
 					}
 				}
-				properties = await GetSingleContentProperties(entity.GetType());
-				foreach (var pr in properties)
-				{
-					var property = pr;
-
-					var childType = property.PropertyType.GetGenericArguments()[0];
-
-					var value = property.GetValue(entity);
-					if (value == null)
-					{
-						Delegate action = Delegate.CreateDelegate(typeof(Func<,,,,,>).MakeGenericType(typeof(Guid), typeof(Guid), typeof(string), typeof(Int32), typeof(bool), typeof(Task<>).MakeGenericType(typeof(EntityList<>).MakeGenericType(childType))), service, service.GetType().GetMethod("GetChildren").MakeGenericMethod(childType));
-
-						value = Activator.CreateInstance(property.PropertyType, new object[] { action, entity.Id, entity.Version, property.Name });
-						property.SetValue(entity, value);
-					}
-					else
-					{
-						property.PropertyType.GetProperty("ParentId", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Id);
-						property.PropertyType.GetProperty("ParentVersion", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, entity.Version);
-						property.PropertyType.GetProperty("ParentProperty", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, property.Name);
-					}
-					if (fillEntities && entity.Id.HasValue && entity.Version.HasValue)
-					{
-						var type = SqlTypes(SqlTypeMode.Data).FirstOrDefault(t => childType == t.Type || childType.IsSubclassOf(t.Type));
-						if (type != null)
-						{
-							var sql = $@"
-                                SELECT et.[EntityClass], r.[ChildId], r.[ChildVersion], r.[SortOrder]
-                                FROM [dbo].[{settings.RelationshipTable}] r
-                                INNER JOIN [dbo].[{settings.StatusTable}] s ON r.[ChildId] = s.[EntityId] AND r.[ChildVersion]=s.{(service is IPublishedService ? "[PublishedVersion]" : "[LatestVersion]")}
-                                INNER JOIN [dbo].[{type.TableName}] c ON s.[EntityId] = c.[Id] AND c.[Version]=s.{(service is IPublishedService ? "[PublishedVersion]" : "[LatestVersion]")}
-                                INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
-                                WHERE s.[Deleted] = 0 AND r.[ParentId]={await GetSqlStringValue(entity.Id.Value, true)} AND r.[ParentVersion]={await GetSqlStringValue(entity.Version.Value, true)} AND r.[ParentProperty]={await GetSqlStringValue(property.Name, true)}
-                                ";
-							using var reader = new DataReader(sql, settings.ConnectionString, null);
-							await reader.ExecuteAsync();
-							while (reader.Read())
-							{
-								var typeName = reader["EntityClass"];
-								var entityType = Types.Select(t => t.Type).FirstOrDefault(t => t.Name == typeName);
-								if (entityType != null)
-								{
-									if (entityType == childType || entityType.IsSubclassOf(childType))
-									{
-										var data = (DataEntity)Activator.CreateInstance(entityType);
-										data.Id = Guid.Parse(reader["ChildId"]);
-										data.Version = Guid.Parse(reader["ChildVersion"]);
-										data.ParentProperty = property.Name;
-										data.SortOrder = reader.GetValue<int>("SortOrder");
-										data.RelationshipType = property.PropertyType.GetGenericTypeDefinition() == typeof(EntityList<>) ? RelationshipType.Entity : property.PropertyType.GetGenericTypeDefinition() == typeof(PropertyList<>) ? RelationshipType.Property : property.PropertyType.GetGenericTypeDefinition() == typeof(PointerList<>) ? RelationshipType.Pointer : RelationshipType.Entity;
-										property.PropertyType.GetProperty("Entity", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic).SetValue(value, data);
-										break;
-									}
-								}
-							}
-						}
-					}
-				}
-			}
-			catch (Exception)
-			{
-				throw;
 			}
 		}
 		public async Task<Guid?> GetIdByUrl(string url)

@@ -14,7 +14,7 @@ namespace Garmerio.Core.Services
 {
     public partial class SqlService: ISqlService
     {
-        public async Task<EntityList<UniqueValue<T>>> GetUniqueValues<T>(ICRUDService service, Type type, string field, string? search = null)
+        public async Task<EntityList<UniqueValue<T>>> GetUniqueValues<T>(ICRUDService service, Type type, string field, string search = null)
         {
             EntityList<UniqueValue<T>> values = new EntityList<UniqueValue<T>>();
             Type propertyType = type.GetProperty(field).PropertyType;
@@ -169,15 +169,6 @@ namespace Garmerio.Core.Services
                 }
             }
             return reportTimes;
-        }
-
-        private string QuotePrefixedTableName(string c) 
-        {
-            return $"'{settings.TablePrefix}{c}'";
-        }
-        private string QuotePrefixedName(string c) 
-        {
-            return $"'{settings.TablePrefix}{c}'";
         }
     }
 }
