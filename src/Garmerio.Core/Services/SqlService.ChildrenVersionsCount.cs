@@ -202,7 +202,7 @@ namespace Garmerio.Core.Services
                             ) [VersionEverPublished]
                             FROM [dbo].[{sqlType.TableName}] c 
                             INNER JOIN [dbo].[{settings.StatusTable}] s ON c.[Id] = s.[EntityId]
-                            LEFT JOIN [dbo].[{settings.ActivityLogTable}] a ON c.[Id] = a.[EntityId] AND c.[Version] = a.[EntityVersion] AND a.[ActivityType] in (1, 2)
+                            LEFT JOIN [dbo].[{settings.ActivityLogTable}] a ON c.[Id] = a.[EntityId] AND c.[Version] = a.[EntityVersion] AND a.[ActivityType] in ({await GetSqlStringValue(ActivityType.Created, true)}, {await GetSqlStringValue(ActivityType.Updated, true)})
                             WHERE c.[Id]={await GetSqlStringValue(id, true)} AND s.[Deleted]=0 
                             ORDER BY c.[LastUpdated] DESC
                             ";

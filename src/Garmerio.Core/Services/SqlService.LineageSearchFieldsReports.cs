@@ -397,7 +397,7 @@ namespace Garmerio.Core.Services
                 SystemTypes,
                 ReportTypes
             };
-            for (int i = 0; i < 3 /* Data, System, Report */; i++)
+            for (int i = 0; i < typeSets.Count; i++)
             {
                 foreach (DataType type in typeSets[i])
                 {
