@@ -47,10 +47,10 @@ namespace Garmerio.Core.Services
 			{
 				var list = new List<string>() { Property.Name };
 
-				var formerlies = this.Property.GetCustomAttribute<Formerly>(false);
-				if(formerlies != null)
+				var formerly = this.Property.GetCustomAttribute<Formerly>(false);
+				if(formerly != null)
 				{
-					foreach (var n in formerlies.Values) { list.Add(n); }
+					foreach (var n in formerly.Values) { list.Add(n); }
 				}
 
 				return list;

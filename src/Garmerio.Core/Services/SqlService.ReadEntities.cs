@@ -218,13 +218,13 @@ namespace Garmerio.Core.Services
 			bool inUse = false;
 			foreach (var t in SqlTypes(SqlTypeMode.Data).Where(t => type == t.Type || type.IsSubclassOf(t.Type)))
 			{
-				var typeNameString = (type == t.Type) ? string.Empty : $"AND et.[EntityClass] = {await GetSqlStringValue(type.Name, true)}";
+				var typeCriteria = (type == t.Type) ? string.Empty : $"AND et.[EntityClass] = {await GetSqlStringValue(type.Name, true)}";
 				var sql = $@"
                     SELECT COUNT(*) [Count]
                     FROM [dbo].[{t.TableName}] c
                     INNER JOIN [dbo].[{settings.StatusTable}] s ON s.[EntityId] = c.[Id]
                     INNER JOIN [dbo].[{settings.EntityLookupTable}] et ON s.[EntityTypeId] = et.[EntityTypeId]
-                    WHERE s.[Deleted] = 0 AND LOWER(c.[Email]) = {await GetSqlStringValue(email.ToLower(), true)} {typeNameString}
+                    WHERE s.[Deleted] = 0 AND LOWER(c.[Email]) = {await GetSqlStringValue(email.ToLower(), true)} {typeCriteria}
                     ";
 				using var reader = new DataReader(sql, settings.ConnectionString, null);
 				await reader.ExecuteAsync();
