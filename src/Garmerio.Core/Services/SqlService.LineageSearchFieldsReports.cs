@@ -325,7 +325,7 @@ namespace Garmerio.Core.Services
             }
             if (!string.IsNullOrEmpty(table))
             {
-                string currentField = field?.Replace("]", "]]");
+                string currentField = EscapeIdentifier(field);
                 string currentValue = await GetSqlStringValue(value, true);
                 sql =
                     $@"
@@ -368,7 +368,7 @@ namespace Garmerio.Core.Services
             }
             if (!string.IsNullOrEmpty(table))
             {
-                string currentField = field?.Replace("]", "]]");
+                string currentField = EscapeIdentifier(field);
                 sql =
                     $@"
                     UPDATE c
